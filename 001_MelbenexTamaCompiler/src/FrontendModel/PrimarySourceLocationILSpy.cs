@@ -1,0 +1,18 @@
+using ICSharpCode.Decompiler.DebugInfo;
+
+namespace Melbenex.Tama.Compiler.FrontendModel {
+
+    /// <summary>
+    /// Source location that also carries line and column ranges taken from the sequence point.
+    /// </summary>
+    internal class PrimarySourceLocationILSpy : SourceLocationILSpy, IPrimarySourceLocation {
+        public PrimarySourceLocationILSpy(SequencePoint sequencePoint) : base(sequencePoint) { }
+
+        public int StartLine => Location.StartLine;
+        public int EndLine => Location.EndLine;
+
+        public int StartColumn => Location.StartColumn;
+
+        public int EndColumn => Location.EndColumn;
+    }
+}
