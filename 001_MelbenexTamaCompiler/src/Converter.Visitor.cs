@@ -116,7 +116,7 @@ namespace Melbenex.Tama.Compiler {
             var assembly = typeDefinition.DefiningAssembly;
             // Reference assemblies carry only signatures, so compiling their bodies would produce
             // meaningless code.
-            var isReferenceAssemblyType = assembly.Attributes.Any(a => Equals(a.Type, Host.PlatformType.SystemRuntimeCompilerServicesReferenceAssemblyAttribute));
+            var isReferenceAssemblyType = assembly.AssemblyAttributes.Any(a => Equals(a.Type, Host.PlatformType.SystemRuntimeCompilerServicesReferenceAssemblyAttribute));
             if (isReferenceAssemblyType) {
                 ReportTamaError(callerLocation, ErrorCode.ReferenceAssembly, assembly.Name);
             }

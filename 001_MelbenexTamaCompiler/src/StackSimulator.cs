@@ -782,9 +782,9 @@ namespace Melbenex.Tama.Compiler {
 				case ILOpCode.Stloc_3:
 					// Only a stored register slot binds the local. A plain value is popped and
 					// discarded.
-					if (PopEvalStackRaw(location) is RegisterSlot slot) {
+					if (PopEvalStackRaw(location) is RegisterSlot storedSlot) {
 						var local = (ILocalDefinition)operation.Value;
-						SaveRegisterSlotToLocal(slot, local, location);
+						SaveRegisterSlotToLocal(storedSlot, local, location);
 					}
 					break;
 				case ILOpCode.Ldarga_s:
@@ -1062,8 +1062,8 @@ namespace Melbenex.Tama.Compiler {
 				case ILOpCode.Newobj:
 					EvaluateCall(operation);
 					// The constructor's own return value is handled by EvaluateCall. This step
-					// pushes the type taken from the method reference as the new object.
-					PushEvalStack(((IMethodReference)operation.Value).Type);
+					// pushes the type the constructor belongs to as the new object.
+					PushEvalStack(((IMethodReference)operation.Value).ContainingType);
 					break;
 				case ILOpCode.Newarr:
 					PopEvalStack(location);

@@ -29,7 +29,7 @@ namespace Melbenex.Tama.Compiler {
                 _file = LoadPEFile(location, settings);
                 TypeSystem = CreateTypeSystemFromFile(_file, settings);
                 _mainAssembly = AssemblyILSpy.Resolve(TypeSystem.MainModule);
-            } catch (Exception exception) when (exception is FileNotFoundException || exception is PEFileNotSupportedException || exception is ResolutionException) {
+            } catch (Exception exception) when (exception is FileNotFoundException || exception is MetadataFileNotSupportedException || exception is BadImageFormatException || exception is ResolutionException) {
                 _initializationException = exception;
             }
 
@@ -108,15 +108,15 @@ namespace Melbenex.Tama.Compiler {
             // left over from an earlier run.
             Initialize();
 
-            // Construction never throws for a missing file, an unsupported image or an unresolved
-            // reference; the exception is kept and turned into exactly one build error here, and
-            // nothing is visited. Any other exception type escapes the constructor.
+            // Construction never throws for a missing file, a bad or unsupported image or an
+            // unresolved reference; the exception is kept and turned into exactly one build error
+            // here, and nothing is visited. Any other exception type escapes the constructor.
             if (_initializationException is FileNotFoundException fileNotFoundException) {
                 ((ITamaHost)this).ReportTamaError(new TamaCompilerErrorMessage(((ITamaHost)this).SourceLocationProvider, new FileLocation(_location), Errors.ErrorCode.FileNotFound, fileNotFoundException.FullMessage()));
                 return;
             }
 
-            if (_initializationException is PEFileNotSupportedException) {
+            if (_initializationException is MetadataFileNotSupportedException || _initializationException is BadImageFormatException) {
                 ((ITamaHost)this).ReportTamaError(new TamaCompilerErrorMessage(((ITamaHost)this).SourceLocationProvider, new FileLocation(_location), Errors.ErrorCode.IllegalAssembly));
                 return;
             }
@@ -202,6 +202,7 @@ namespace Melbenex.Tama.Compiler {
         ITypeReference _tamaBuiltInMethodAttribute;
         ITypeReference _tamaBitHelpers;
         ITypeReference _tamaRegisterBitFieldAttribute;
+        ITypeReference _systemReferenceAssemblyAttribute;
         ITypeReference _systemFloat32;
         ITypeReference _systemFloat64;
         ITypeReference _systemInt32;
@@ -272,6 +273,8 @@ namespace Melbenex.Tama.Compiler {
         public ITypeReference TamaBuiltInMethodAttribute => GetTamaType(ref _tamaBuiltInMethodAttribute, "Melbenex", "Tama", _host.VmidNamespace, "Compiler", "BuiltInMethodAttribute");
 
         public ITypeReference TamaRuntimeCompilerServicesBitHelpers => GetTamaType(ref _tamaBitHelpers, "Melbenex", "Tama", "Runtime", "CompilerServices", "BitHelpers");
+
+        public ITypeReference SystemRuntimeCompilerServicesReferenceAssemblyAttribute => _systemReferenceAssemblyAttribute ?? (_systemReferenceAssemblyAttribute = TypeReferenceILSpy.Create(_host.TypeSystem.FindType(new FullTypeName("System.Runtime.CompilerServices.ReferenceAssemblyAttribute"))));
 
         public ITypeReference SystemFloat32 => GetSystemType(ref _systemFloat32, KnownTypeCode.Single);
 

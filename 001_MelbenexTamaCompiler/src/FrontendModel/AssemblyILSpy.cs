@@ -23,12 +23,12 @@ namespace Melbenex.Tama.Compiler.FrontendModel {
         /// <summary>
         /// Null when the module has no backing PE file.
         /// </summary>
-        public string Location => _assembly.PEFile?.FileName;
+        public string Location => _assembly.MetadataFile?.FileName;
         public IEnumerable<ICustomAttribute> Attributes => new List<ICustomAttribute>();
         /// <summary>
         /// A module without a PE file yields an empty sequence instead of null.
         /// </summary>
-        public IEnumerable<IResourceReference> Resources => _assembly.PEFile?.Resources.Select(r => new ResourceReferenceILSpy(r)) ?? Enumerable.Empty<IResourceReference>();
+        public IEnumerable<IResourceReference> Resources => _assembly.MetadataFile?.Resources.Select(r => new ResourceReferenceILSpy(r)) ?? Enumerable.Empty<IResourceReference>();
         public ILocation AssemblyLocation => new LocationILSpy(new SequencePoint {
             DocumentUrl = Location
         });

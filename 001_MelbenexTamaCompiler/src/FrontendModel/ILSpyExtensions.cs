@@ -37,7 +37,7 @@ namespace Melbenex.Tama.Compiler.FrontendModel
         /// every module with the same full assembly name gets the same provider instance.
         /// </summary>
         public static IDebugInfoProvider GetDebugInfo(this IModule module)
-            => (IDebugInfoProvider)module.Compilation.CacheManager.GetOrAddShared("DebugInfo-" + module.FullAssemblyName, _ => DebugInfoUtils.LoadSymbols(module.PEFile));
+            => (IDebugInfoProvider)module.Compilation.CacheManager.GetOrAddShared("DebugInfo-" + module.FullAssemblyName, _ => DebugInfoUtils.LoadSymbols(module.MetadataFile));
     }
 
     /// <summary>

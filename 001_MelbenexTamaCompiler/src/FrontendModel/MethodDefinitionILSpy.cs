@@ -56,13 +56,13 @@ namespace Melbenex.Tama.Compiler.FrontendModel {
                     // The loaded module's image can be used directly only when the whole image is
                     // in memory; otherwise the file is reopened from disk so the body's RVA can be
                     // resolved.
-                    if (sourceLocationProvider.PEFile.Reader.IsEntireImageAvailable) {
-                        peFile = sourceLocationProvider.PEFile;
+                    if (((PEFile)sourceLocationProvider.MetadataFile).Reader.IsEntireImageAvailable) {
+                        peFile = (PEFile)sourceLocationProvider.MetadataFile;
                     }
                     else {
                         // This reopened file is owned here and is disposed in the finally block;
                         // the module's own file is never disposed.
-                        peFile = new PEFile(sourceLocationProvider.PEFile.FileName, PEStreamOptions.Default);
+                        peFile = new PEFile(sourceLocationProvider.MetadataFile.FileName, PEStreamOptions.Default);
                         loadInMemory = true;
                     }
 

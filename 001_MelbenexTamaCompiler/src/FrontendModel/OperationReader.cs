@@ -22,7 +22,7 @@ namespace Melbenex.Tama.Compiler.FrontendModel {
 
         public OperationReader(MetadataModule module) {
             _module = module ?? throw new ArgumentNullException(nameof(module));
-            _metadata = module.PEFile.Metadata;
+            _metadata = module.MetadataFile.Metadata;
         }
 
         /// <summary>

@@ -24,7 +24,7 @@ namespace Melbenex.Tama.Compiler.FrontendModel {
         /// Parameters have no IL location, so null is always returned.
         /// </summary>
         public IILLocation Location => null;
-        public bool IsByReference => _parameterDefinition.IsRef;
+        public bool IsByReference => _parameterDefinition.ReferenceKind == ReferenceKind.Ref;
 
         public virtual void Accept(IMetadataVisitor visitor) => visitor.Visit(this);
 

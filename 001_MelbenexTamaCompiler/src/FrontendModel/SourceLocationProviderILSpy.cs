@@ -22,7 +22,7 @@ namespace Melbenex.Tama.Compiler.FrontendModel {
 
         public IPrimarySourceLocation GetPrimarySourceLocationFor(ILocation location) {
             if (location is IILLocation il) {
-                if (il.MethodDefinition is MethodDefinitionILSpy definition) {
+                if (il.MethodDefinition is MethodDefinitionILSpy definition && _sourceLocationProvider.Value != null) {
                     // Sequence points are assumed ordered by offset so the loop can stop at the
                     // first one past the location.
                     var info = _sourceLocationProvider.Value.GetSequencePoints((MethodDefinitionHandle)definition.Method.MetadataToken);

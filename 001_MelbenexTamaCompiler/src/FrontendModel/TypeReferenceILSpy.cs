@@ -82,7 +82,7 @@ namespace Melbenex.Tama.Compiler.FrontendModel {
 		/// <summary>
 		/// Only type definitions carry a module file name; every other shape reports "unit".
 		/// </summary>
-		public string AssemblyName => _typeReference is ICSharpCode.Decompiler.TypeSystem.ITypeDefinition typeDefinition ? typeDefinition.ParentModule?.PEFile?.FileName : "unit";
+		public string AssemblyName => _typeReference is ICSharpCode.Decompiler.TypeSystem.ITypeDefinition typeDefinition ? typeDefinition.ParentModule?.MetadataFile?.FileName : "unit";
 		
 		/// <summary>
 		/// Equality and hashing follow the wrapped IType, so two wrappers over the same type are
@@ -110,7 +110,7 @@ namespace Melbenex.Tama.Compiler.FrontendModel {
                 return null;
             default:
                 // Any other IType shape, such as a type parameter, is rejected here.
-                throw new ArgumentException($"Unexpected {typeof(ICSharpCode.Decompiler.TypeSystem.ITypeReference).FullName} subtype: {typeReference.GetType().FullName}", nameof(typeReference));
+                throw new ArgumentException($"Unexpected {typeof(ICSharpCode.Decompiler.TypeSystem.IType).FullName} subtype: {typeReference.GetType().FullName}", nameof(typeReference));
             }
         }
     }
