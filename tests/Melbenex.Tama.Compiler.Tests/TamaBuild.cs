@@ -67,7 +67,7 @@ namespace Demo {
         File.Copy(FrameworkPath, Path.Combine(folder, Path.GetFileName(FrameworkPath)), true);
         refs = refs.Append(MetadataReference.CreateFromFile(FrameworkPath));
       }
-      var compilation = CSharpCompilation.Create(name, trees, refs, new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary, allowUnsafe: true));
+      var compilation = CSharpCompilation.Create(name, trees, refs, new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary));
       using (var dll = File.Create(path))
       using (var pdbStream = pdb ? File.Create(Path.ChangeExtension(path, ".pdb")) : null) {
         var result = compilation.Emit(dll, pdbStream, options: new EmitOptions(debugInformationFormat: DebugInformationFormat.PortablePdb), manifestResources: resources);

@@ -10,21 +10,15 @@ namespace Melbenex.Tama.Compiler.Errors {
     /// <summary>
     /// Creates the description of an error code.
     /// </summary>
-    /// <param name="category">The category the message belongs to, such as "Tama Compiler".</param>
+    /// <param name="category">The category the message belongs to, such as "Tama Compiler"; not reported.</param>
     /// <param name="errorReporterIdentifier">The prefix of the reported code, such as "TAMAC".</param>
     /// <param name="code">The number of the reported code; unique and stable per member.</param>
     /// <param name="isWarning"><see langword="true"/> if the message is reported as a warning.</param>
     public ErrorAttribute(string category, string errorReporterIdentifier, uint code, bool isWarning = false) {
-      Category = category;
       ErrorReporterIdentifier = errorReporterIdentifier;
       Code = code;
       IsWarning = isWarning;
     }
-
-    /// <summary>
-    /// The category the message belongs to.
-    /// </summary>
-    public string Category { get; }
 
     /// <summary>
     /// The prefix of the reported code.

@@ -1,3 +1,4 @@
+using System.Linq;
 using static Melbenex.Tama.Compiler.FrontendModel.ClrOperandStackType;
 
 namespace Melbenex.Tama.Compiler.FrontendModel {
@@ -69,17 +70,17 @@ namespace Melbenex.Tama.Compiler.FrontendModel {
     /// <summary>
     /// Table III.2 for add: an integer added to a pointer on either side keeps the pointer.
     /// </summary>
-    internal static readonly ClrOperandStackType[,] AddResult = Binary(Concat(Numeric,
+    internal static readonly ClrOperandStackType[,] AddResult = Binary(Numeric.Concat(new[] {
       Int32, Reference, Reference, NativeInt, Reference, Reference, Reference, Int32, Reference, Reference, NativeInt, Reference,
-      Int32, Pointer, Pointer, NativeInt, Pointer, Pointer, Pointer, Int32, Pointer, Pointer, NativeInt, Pointer));
+      Int32, Pointer, Pointer, NativeInt, Pointer, Pointer, Pointer, Int32, Pointer, Pointer, NativeInt, Pointer }).ToArray());
 
     /// <summary>
     /// Table III.2 for sub: an integer off a pointer keeps the pointer; two pointers give their
     /// distance.
     /// </summary>
-    internal static readonly ClrOperandStackType[,] SubResult = Binary(Concat(Numeric,
+    internal static readonly ClrOperandStackType[,] SubResult = Binary(Numeric.Concat(new[] {
       Int32, Reference, Reference, NativeInt, Reference, Reference, Reference, Reference, NativeInt,
-      Int32, Pointer, Pointer, NativeInt, Pointer, Pointer, Pointer, Pointer, NativeInt));
+      Int32, Pointer, Pointer, NativeInt, Pointer, Pointer, Pointer, Pointer, NativeInt }).ToArray());
 
     internal static readonly ClrOperandStackType[,] DivMulRemResult = Binary(Numeric);
 
@@ -118,14 +119,7 @@ namespace Melbenex.Tama.Compiler.FrontendModel {
     /// Table III.4 for ceq, beq and bne.un: managed pointers compare with native ints as well, and
     /// object references with each other.
     /// </summary>
-    internal static readonly ClrOperandStackType[,] EqCompResult = Binary(Concat(Ordered,
-      NativeInt, Reference, Int32, Reference, NativeInt, Int32, Object, Object, Int32));
-
-    static ClrOperandStackType[] Concat(ClrOperandStackType[] first, params ClrOperandStackType[] second) {
-      var result = new ClrOperandStackType[first.Length + second.Length];
-      first.CopyTo(result, 0);
-      second.CopyTo(result, first.Length);
-      return result;
-    }
+    internal static readonly ClrOperandStackType[,] EqCompResult = Binary(Ordered.Concat(new[] {
+      NativeInt, Reference, Int32, Reference, NativeInt, Int32, Object, Object, Int32 }).ToArray());
   }
 }

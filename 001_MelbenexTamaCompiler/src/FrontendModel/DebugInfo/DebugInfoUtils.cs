@@ -74,7 +74,7 @@ namespace Melbenex.Tama.Compiler.FrontendModel.DebugInfo {
         /// </summary>
         public IList<SequencePoint> GetSequencePoints(MethodDefinitionHandle method) {
             var result = new List<SequencePoint>();
-            if (method.IsNil || MetadataTokens.GetRowNumber(method) > _pdb.MethodDebugInformation.Count)
+            if (MetadataTokens.GetRowNumber(method) > _pdb.MethodDebugInformation.Count)
                 return result;
             foreach (var point in _pdb.GetMethodDebugInformation(method).GetSequencePoints()) {
                 if (result.Count > 0)
@@ -120,8 +120,6 @@ namespace Melbenex.Tama.Compiler.FrontendModel.DebugInfo {
         }
 
         private IEnumerable<LocalVariable> GetLocals(MethodDefinitionHandle method) {
-            if (method.IsNil)
-                yield break;
             foreach (var scope in _pdb.GetLocalScopes(method)) {
                 foreach (var variable in _pdb.GetLocalScope(scope).GetLocalVariables())
                     yield return _pdb.GetLocalVariable(variable);

@@ -1,4 +1,5 @@
 namespace Melbenex.Tam.Registers.Esi {
+    using System.Linq;
     using System.Xml.Serialization;
 
     /// <summary>
@@ -23,8 +24,6 @@ namespace Melbenex.Tam.Registers.Esi {
         /// <summary>Elements per array segment: sub-index 0 holds the count, 1 to 255 the elements.</summary>
         private const int ArraySegmentLength = 255;
 
-        private ObjectTypeXml xml;
-
         private Tam tam;
 
         /// <summary>The object index as written, e.g. <c>#x6040</c>.</summary>
@@ -36,30 +35,15 @@ namespace Melbenex.Tam.Registers.Esi {
         /// <summary>The name of the object's data type, a <see cref="DataTypeType.Name"/>.</summary>
         public string Type { get; set; }
 
-        public int BitSize { get; set; }
-
         /// <summary>
-        /// Vendor specific XML; a <c>Tam</c> element in it carries the Tam extension. The extension
-        /// is taken out (through <c>Tam.CreateFrom</c>, which sets this property to
-        /// <see langword="null"/>) and kept with the object: by <see cref="EtherCATDict"/> when it
-        /// loads, otherwise on the first read of <see cref="FullName"/> or <see cref="GetAncestry"/>.
-        /// Assigning a new value makes the next read parse it again.
+        /// Vendor specific XML; a <c>Tam</c> element in it carries the Tam extension, which
+        /// <c>Tam.CreateFrom</c> takes out on first use (setting this to <see langword="null"/>).
         /// </summary>
-        public ObjectTypeXml Xml {
-            get {
-                return this.xml;
-            }
-            set {
-                this.xml = value;
-                if (value != null)
-                    this.tam = null;
-            }
-        }
+        public ObjectTypeXml Xml { get; set; }
 
-        /// <summary>The <see cref="Index"/> parsed: <c>#x</c> or <c>0x</c> marks hex, otherwise decimal.</summary>
-        /// <exception cref="System.FormatException">The index is missing or malformed.</exception>
+        /// <summary>The <see cref="Index"/> parsed: <c>#x</c> marks hex, otherwise decimal.</summary>
         [XmlIgnore]
-        public uint ParsedIndex => EtherCATDict.ParseHexDec(this.Index, "Object Index");
+        public uint ParsedIndex => EtherCATDict.ParseHexDec(this.Index);
 
         /// <summary>
         /// The names of the Tam ancestry, outermost first, then the object's own name, joined by
@@ -69,25 +53,14 @@ namespace Melbenex.Tam.Registers.Esi {
         [XmlIgnore]
         public string FullName {
             get {
-                var ancestry = this.GetTam().Ancestry;
-                var ownName = this.GetName() ?? string.Empty;
-                if (ancestry == null || ancestry.Length == 0)
-                    return ownName;
-                var names = new string[ancestry.Length + 1];
-                for (var i = 0; i < ancestry.Length; i++)
-                    names[i] = ancestry[i].name;
-                names[ancestry.Length] = ownName;
-                return string.Join("/", names);
+                var ownName = this.Name.FirstOrDefault(name => name.LcId == null || name.LcId == "1033") ?? this.Name[0];
+                return string.Join("/", (this.GetTam().Ancestry ?? new TamAncestry[0]).Select(a => a.name).Concat(new[] { ownName.Value }));
             }
         }
 
-        /// <summary>The entries of the Tam ancestry with the given usage, outermost first; never null.</summary>
-        public TamAncestry[] GetAncestry(TamAncestryUsage usage) {
-            var ancestry = this.GetTam().Ancestry;
-            if (ancestry == null)
-                return new TamAncestry[0];
-            return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(ancestry, a => a != null && a.usage == usage));
-        }
+        /// <summary>The entries of the Tam ancestry with the given usage, outermost first.</summary>
+        public TamAncestry[] GetAncestry(TamAncestryUsage usage) =>
+            (this.GetTam().Ancestry ?? new TamAncestry[0]).Where(a => a.usage == usage).ToArray();
 
         /// <summary>
         /// The postfix that names one segment of an array register in ESI object names. An array
@@ -97,37 +70,16 @@ namespace Melbenex.Tam.Registers.Esi {
         /// <c>#</c> and the zero-based segment number, e.g. a 600 element array <c>Log</c> has
         /// objects <c>Log#0</c>, <c>Log#1</c> and <c>Log#2</c>.
         /// </summary>
-        /// <param name="length">The number of elements of the array, at least 1.</param>
-        /// <param name="segment">The zero-based segment number, below the number of segments.</param>
+        /// <param name="length">The number of elements of the array.</param>
+        /// <param name="segment">The zero-based segment number.</param>
         /// <param name="subIndex">The sub-index of the segment's first element: always 1.</param>
         public static string GetArraySegmentPostfix(int length, int segment, out int subIndex) {
-            if (length < 1)
-                throw new System.ArgumentOutOfRangeException(nameof(length), length, "An array has at least one element.");
-            var segmentCount = (length - 1) / ArraySegmentLength + 1;
-            if (segment < 0 || segment >= segmentCount)
-                throw new System.ArgumentOutOfRangeException(nameof(segment), segment, "The array has " + segmentCount.ToString(System.Globalization.CultureInfo.InvariantCulture) + " segment(s).");
             subIndex = 1;
-            return segmentCount == 1 ? string.Empty : "#" + segment.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            return length <= ArraySegmentLength ? string.Empty : "#" + segment.ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
 
         /// <summary>The Tam extension, taken out of <see cref="Xml"/> on first use; an empty one if there is none.</summary>
-        /// <exception cref="System.InvalidOperationException">The <c>Tam</c> element does not match the <c>Tam</c> class.</exception>
-        internal Tam GetTam() {
-            if (this.tam == null)
-                this.tam = Tam.CreateFrom(this);
-            return this.tam;
-        }
-
-        private string GetName() {
-            var names = this.Name;
-            if (names == null || names.Length == 0)
-                return null;
-            foreach (var name in names) {
-                if (name != null && (string.IsNullOrEmpty(name.LcId) || name.LcId.Trim() == "1033"))
-                    return name.Value;
-            }
-            return names[0]?.Value;
-        }
+        private Tam GetTam() => this.tam ?? (this.tam = Tam.CreateFrom(this));
     }
 
     /// <summary>The vendor specific XML of an <c>Object</c>.</summary>
@@ -159,20 +111,11 @@ namespace Melbenex.Tam.Registers.Esi {
 
         public string Name { get; set; }
 
-        public string Type { get; set; }
-
-        public int BitSize { get; set; }
-
-        public int BitOffs { get; set; }
-
-        public SubItemTypeFlags Flags { get; set; }
-
         public SubItemTypeXml Xml { get; set; }
 
-        /// <summary>The <see cref="SubIdx"/> parsed: <c>#x</c> or <c>0x</c> marks hex, otherwise decimal.</summary>
-        /// <exception cref="System.FormatException">The sub-index is missing or malformed.</exception>
+        /// <summary>The <see cref="SubIdx"/> parsed: <c>#x</c> marks hex, otherwise decimal.</summary>
         [XmlIgnore]
-        public uint ParsedIndex => EtherCATDict.ParseHexDec(this.SubIdx, "SubItem SubIdx");
+        public uint ParsedIndex => EtherCATDict.ParseHexDec(this.SubIdx);
     }
 
     /// <summary>A text with an optional language (<c>LcId</c>, e.g. 1033).</summary>

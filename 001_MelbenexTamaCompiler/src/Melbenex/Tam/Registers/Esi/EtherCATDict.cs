@@ -67,19 +67,10 @@ namespace Melbenex.Tam.Registers.Esi {
             }
         }
 
-        /// <summary>Parses an ESI HexDecValue: <c>#x</c> (or <c>0x</c>) and hex digits, or decimal digits.</summary>
-        /// <exception cref="FormatException">The value is missing, malformed or above <see cref="uint.MaxValue"/>.</exception>
-        internal static uint ParseHexDec(string value, string what) {
-            var text = value?.Trim();
-            if (string.IsNullOrEmpty(text))
-                throw new FormatException(what + " is missing.");
-            uint result;
-            var parsed = text.StartsWith("#x", StringComparison.OrdinalIgnoreCase) || text.StartsWith("0x", StringComparison.OrdinalIgnoreCase)
-                ? uint.TryParse(text.Substring(2), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out result)
-                : uint.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out result);
-            if (!parsed)
-                throw new FormatException(what + " '" + value + "' is neither a hex (#x...) nor a decimal number.");
-            return result;
-        }
+        /// <summary>Parses an ESI HexDecValue: <c>#x</c> and hex digits, or decimal digits.</summary>
+        internal static uint ParseHexDec(string value) =>
+            value.StartsWith("#x", StringComparison.OrdinalIgnoreCase)
+                ? uint.Parse(value.Substring(2), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture)
+                : uint.Parse(value, CultureInfo.InvariantCulture);
     }
 }
