@@ -84,13 +84,14 @@ namespace Melbenex.Tama.Compiler {
 
         /// <summary>Tries to load an <c>EsiDict</c> from the resource of an assembly.</summary>
         /// <param name="assembly">The assembly to load the resource from.</param>
-        private static EtherCATDict? LoadEsiFromAssembly(IAssembly assembly) {
-            // The first resource entry whose name starts with "EsiDict_" wins, whatever identifier
-            // was requested; its value is cast to a byte array.
+        /// <param name="rlid">The register layout identifier.</param>
+        private static EtherCATDict? LoadEsiFromAssembly(IAssembly assembly, uint rlid) {
+            // The resource entry named "EsiDict_" and the identifier in invariant culture, such as
+            // "EsiDict_7", is used; its value is cast to a byte array.
             foreach (var resourceReference in assembly.Resources) {
                 using (var resourceSet = new ResourceSet(resourceReference.OpenStream())) {
                     foreach (DictionaryEntry entry in resourceSet) {
-                        if (entry.Key is string name && name.StartsWith("EsiDict_", StringComparison.Ordinal))
+                        if (entry.Key is string name && name == string.Format(CultureInfo.InvariantCulture, "EsiDict_{0}", rlid))
                             return EtherCATDict.LoadFromBytes((byte[])entry.Value);
                     }
                 }
@@ -102,7 +103,7 @@ namespace Melbenex.Tama.Compiler {
             var assembly = methodToCall.DefiningAssembly;
             // A file beside the assembly takes precedence over its embedded resource; if both fail
             // nothing is cached, so a later request for the same identifier tries again.
-            var map = LoadEsiFromFile(location, rlid, assembly) ?? LoadEsiFromAssembly(assembly);
+            var map = LoadEsiFromFile(location, rlid, assembly) ?? LoadEsiFromAssembly(assembly, rlid);
             if (map is not null)
                 _esiMaps.Add(rlid, map);
         }
@@ -311,6 +312,8 @@ namespace Melbenex.Tama.Compiler {
                             }
                         } catch (IOException ioException) {
                             ReportTamaError(typeDefinition.Location, ErrorCode.WritingFailed, ioException.Message);
+                        } catch (UnauthorizedAccessException unauthorized) {
+                            ReportTamaError(typeDefinition.Location, ErrorCode.WritingFailed, unauthorized.Message);
                         } catch (System.Security.SecurityException securityException) {
                             ReportTamaError(typeDefinition.Location, ErrorCode.WritingFailed, securityException.Message);
                         }

@@ -414,13 +414,13 @@ namespace Melbenex.Tama.Compiler {
 		}
 
 		/// <summary>
-		/// Returns the converter for a callee, converting it on first use. A callee whose visit has
-		/// already completed is reported as re-entrant code. If the call is still in progress, the
-		/// existing info is returned unchanged.
+		/// Returns the converter for a callee, converting it on first use. A callee whose conversion
+		/// is still in progress, or a task, is reported as re-entrant code. A callee already
+		/// converted is returned unchanged.
 		/// </summary>
 		MethodConverter GetCalleeInfo(IILLocation callerLocation, IMethodReference callee) {
-			var info = ProgramConverter.IsVisited(callee, out var visitCompleted);
-			if (visitCompleted) {
+			var info = ProgramConverter.IsVisited(callee, out var reentrant);
+			if (reentrant) {
 				ReportError(callerLocation, ErrorCode.ReEntrantCodeNotSupported);
 			} else if (info == null) {
 				// A callee in another type causes that type to be visited before the callee itself

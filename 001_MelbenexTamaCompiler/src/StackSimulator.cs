@@ -253,8 +253,8 @@ namespace Melbenex.Tama.Compiler {
 			}
 
 			// Branching comparisons pass false, so their operands are consumed without leaving a
-			// result.
-			if (pushResult)
+			// result. Nor is one left after an error that gave no result type.
+			if (pushResult && resultType != null)
 				PushEvalStack(resultType);
 		}
 
@@ -444,11 +444,12 @@ namespace Melbenex.Tama.Compiler {
 								break;
 							}
 						} else {
-							// The unmatched member is kept with a leading underscore. For example,
+							// The unmatched member is put with a leading underscore in front of
+							// the members kept from earlier passes. For example,
 							// path "A/B/C" with "A" as an object looks up the subitem "B[0]_C[0]"
 							// in word mode. Here "B" gets its suffix from memberName, while "C"
 							// carries it over from the earlier pass.
-							nameAccumulator += "_" + memberName;
+							nameAccumulator = "_" + memberName + nameAccumulator;
 							remainingAddress = parentAddress;
 							continue;
 						}
@@ -654,6 +655,7 @@ namespace Melbenex.Tama.Compiler {
 					_stacks.Add(location, input);
 					// Use the stack the last time this location was visited.
 					_evalStack = new Stack<object>(input.Reverse());
+					_currentStackSize = _evalStack.OfType<ITypeReference>().Aggregate(0U, (size, type) => size + MethodConverter.GetSizeOfTypeOnStack(type));
 					operation.Accept(this);
 				}
 			}
@@ -852,7 +854,8 @@ namespace Melbenex.Tama.Compiler {
 							_owner.ReportError(location, ErrorCode.RegisterIsHomed);
 							return;
 						}
-						if (!TypesAreStackEquivalent(returnedType, _currentMethod.Type)) {
+						// A by-ref return is modelled as a native pointer, as in EvaluateCall.
+						if (!TypesAreStackEquivalent(returnedType, _currentMethod.ReturnValueIsByRef ? _types.SystemIntPtr : _currentMethod.Type)) {
 							_owner.ReportSecondaryError(location, ErrorCode.IllegalMsil);
 						}
 					}

@@ -149,12 +149,44 @@ namespace Demo {
       Assert.Equal(new[] { "ldloc", "ldc.4", "shr.u", "ldc.7", "and", "ret.n" }, listing.Operations.SkipWhile(o => o.Offset != mode).Take(6).Select(o => o.Mnemonic));
     }
 
+    [Fact]
+    public void StackSizeIsThePeakOfTheDeepestPath() {
+      var result = TamaBuild.Run(TamaBuild.CompileProgram(@"
+using Melbenex.Tama.Vmid5;
+namespace Demo {
+  [Tama] public static class P {
+    static int F(int a) { if (a > 0) return 1; return a + a * (a - a * a); }
+    [TamaTask(Task.Cyclic)] public static void C() { Drive.Speed = F(Drive.Speed); }
+  }
+}"));
+
+      // F: five operands, the argument and two locals, and two words; C adds its operand.
+      Assert.Equal(10U, new Listing(result.Listing, result.Binary).Header[4]);
+    }
+
+    [Fact]
+    public void ReferenceReturnedByACalleeIsLoadedThrough() {
+      var result = TamaBuild.Run(TamaBuild.CompileProgram(@"
+using Melbenex.Tama.Vmid5;
+namespace Demo {
+  [Tama] public static class P {
+    static int s;
+    static ref int R() { return ref s; }
+    [TamaTask(Task.Cyclic)] public static void C() { Drive.Speed = R(); }
+  }
+}"));
+
+      Assert.Empty(result.Errors);
+      Assert.Equal(new[] { "call", "ldind", "streg.b" }, new Listing(result.Listing, result.Binary).Operations.Skip(2).Take(3).Select(o => o.Mnemonic));
+    }
+
     [Theory]
     [InlineData("static int R(int n) { return n > 0 ? R(n - 1) : 0; } [TamaTask(Task.Cyclic)] public static void C() { Drive.Speed = R(3); }", "TAMAC0006")]
     [InlineData("[TamaTask(Task.Cyclic)] public void C() { Drive.Speed = 1; }", "TAMAC0010")]
     [InlineData("[TamaTask(Task.Cyclic)] public static void C(int a) { Drive.Speed = a; }", "TAMAC0009")]
     [InlineData("public virtual int V() { return 1; } [TamaTask(Task.Cyclic)] public static void C() { P p = null; Drive.Speed = p.V(); }", "TAMAC0004")]
     [InlineData("static System.Exception e; [TamaTask(Task.Cyclic)] public static void C() { if (Drive.Speed > 1) throw e; }", "TAMAC0015")]
+    [InlineData("public class B<T> { public int x; } public class D : B<int> { } [TamaTask(Task.Cyclic)] public static void C() { var d = new D(); Drive.Speed = 1; }", "TAMAC0020")]
     public void FaultsInAProgramAreReportedAndStopTheOutput(string members, string code) {
       var result = TamaBuild.Run(TamaBuild.CompileProgram(@"
 using Melbenex.Tama.Vmid5;

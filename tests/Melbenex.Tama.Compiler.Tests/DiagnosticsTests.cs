@@ -61,6 +61,17 @@ namespace Demo {
     }
 
     [Fact]
+    public void OutputThatCannotBeWrittenIsReported() {
+      var folder = Directory.CreateTempSubdirectory("tama").FullName;
+      Directory.CreateDirectory(Path.Combine(folder, "Prog.Demo.P.asm"));
+      var result = TamaBuild.Run(TamaBuild.CompileProgram(Faulty.Replace("throw error;", "Drive.Speed = 3;"), folder: folder));
+
+      Assert.Equal("TAMAC0014", result.Codes.Single());
+      Assert.Contains("Prog.Demo.P.asm", result.Errors.Single().Message);
+      Assert.Empty(result.Assemblies);
+    }
+
+    [Fact]
     public void MissingFile() {
       var result = TamaBuild.Run(Path.Combine(Path.GetTempPath(), "missing.dll"));
 

@@ -18,6 +18,7 @@ namespace Demo {
     public static void Cycle() {
       Drive.Speed = Drive.Axis2.Motion.Position;
       Drive.Axis1.Motion.Position = 5;
+      Drive.Speed = Drive.Axis1.Motion.Limits.Upper.Max;
       int i = 2;
       Drive.Table[i] = Drive.Table[1] + Drive.Table.Length;
       Drive.Speed = (int)Drive.Status.Mode;
@@ -36,6 +37,7 @@ namespace Demo {
       <Name>DT2001</Name>
       <SubItem><SubIdx>0</SubIdx><Name>SubIndex 000</Name><Type>USINT</Type></SubItem>
       <SubItem><SubIdx>#x05</SubIdx><Name>Position</Name><Type>UDINT</Type></SubItem>
+      <SubItem><SubIdx>#x06</SubIdx><Name>Limits_Upper_Max</Name><Type>UDINT</Type></SubItem>
     </DataType>
   </DataTypes>
   <Objects>
@@ -68,6 +70,9 @@ namespace Demo {
         "get Drive.Axis2.Motion.Position : Int32 280105",
         "set Drive.Speed : Int32 200000",
         "set Drive.Axis1.Motion.Position : Int32 200105",
+        // Members nested below an object are joined, outermost first, into its sub-item's name.
+        "get Drive.Axis1.Motion.Limits.Upper.Max : Int32 200106",
+        "set Drive.Speed : Int32 200000",
         // A register array: its length, then elements from sub-index 1; Length is sub-index 0.
         "get Drive.Table[TOS] : Int32 4 201001",
         "load length of Drive.Table : int 201000",
@@ -81,6 +86,9 @@ namespace Demo {
     public void EmbeddedDictionaryIsUsedWhenNoFileIsBeside() {
       var resources = new MemoryStream();
       using (var writer = new ResourceWriter(resources)) {
+        // The dictionaries of other layouts are passed over.
+        foreach (var other in new[] { "EsiDict_6", "EsiDict_8", "EsiDict_70" })
+          writer.AddResource(other, System.Text.Encoding.UTF8.GetBytes(Dictionary().Replace("#x2001", "#x3001")));
         writer.AddResource("EsiDict_7", System.Text.Encoding.UTF8.GetBytes(Dictionary()));
       }
       var bytes = resources.ToArray();
@@ -98,6 +106,8 @@ namespace Demo {
         "get Drive.Axis2.Motion.Position : Int32 55",
         "set Drive.Speed : Int32 4",
         "set Drive.Axis1.Motion.Position : Int32 85",
+        "get Drive.Axis1.Motion.Limits.Upper.Max : Int32 52",
+        "set Drive.Speed : Int32 4",
         "get Drive.Table[TOS] : Int32 4 100",
         "load length of Drive.Table : int 4",
         "set Drive.Table[TOS] : Int32 4 140",

@@ -16,8 +16,8 @@ namespace Melbenex.Tama.Compiler.Tests {
     internal static readonly string FrameworkPath = typeof(Melbenex.Tama.Vmid5.TamaAttribute).Assembly.Location;
 
     /// <summary>
-    /// A register layout: a static register, two axes with an axis-specific composite, a register
-    /// array and a bit-field register.
+    /// A register layout: a static register, two axes with an axis-specific composite that nests
+    /// two more, a register array and a bit-field register.
     /// </summary>
     internal const string Layout = @"
 using Melbenex.Tama.Registers;
@@ -35,6 +35,13 @@ namespace Demo {
   }
   public class Motion {
     public extern int Position { [TamaRegisterLoad(Offset = 4)] get; [TamaRegisterStore(Offset = 4)] set; }
+    public extern Limits Limits { [TamaRegisterComposite(Offset = 0x20, ShadowOffset = 0x20)] get; }
+  }
+  public class Limits {
+    public extern Range Upper { [TamaRegisterComposite(Offset = 0x10, ShadowOffset = 0x10)] get; }
+  }
+  public class Range {
+    public extern int Max { [TamaRegisterLoad(Offset = 8)] get; }
   }
   public class Table {
     public extern int this[int index] { [TamaRegisterLoadElement] get; [TamaRegisterStoreElement] set; }

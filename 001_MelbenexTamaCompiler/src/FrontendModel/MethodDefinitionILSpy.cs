@@ -35,7 +35,7 @@ namespace Melbenex.Tama.Compiler.FrontendModel {
         public bool IsVirtual => Method.IsVirtual;
         public bool HasBody => Method.HasBody;
         public bool IsGlobal => Method.ParentModule == null;
-        public bool ReturnValueIsByRef => Method.ReturnTypeIsRefReadOnly;
+        public bool ReturnValueIsByRef => Method.ReturnType.Kind == TypeKind.ByReference;
         public ITypeDefinition ContainingTypeDefinition => TypeDefinitionILSpy.Create(Method.DeclaringTypeDefinition);
         public IAssembly DefiningAssembly => AssemblyILSpy.Resolve(Method.ParentModule);
         #endregion

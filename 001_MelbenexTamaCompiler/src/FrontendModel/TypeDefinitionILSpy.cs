@@ -58,11 +58,11 @@ namespace Melbenex.Tama.Compiler.FrontendModel {
         #region ISpyTypeDefinitionITypeDefinition members
 
         /// <summary>
-        /// Returns the first direct base that is a class, or null when none is found, which Create
-        /// passes through.
+        /// Returns the definition of the first direct base that is a class, a constructed generic
+        /// class included, or null when none is found, which Create passes through.
         /// </summary>
         public ITypeDefinition GetBaseClass() =>
-            Create(_typeDefinition.DirectBaseTypes.OfType<ICSharpCode.Decompiler.TypeSystem.ITypeDefinition>().FirstOrDefault(t => t.Kind == TypeKind.Class));
+            Create(_typeDefinition.DirectBaseTypes.Select(t => t.GetDefinition()).FirstOrDefault(t => t?.Kind == TypeKind.Class));
 
         #endregion
         #region ISpyTypeDefinitionITypeDefinition members
@@ -70,7 +70,7 @@ namespace Melbenex.Tama.Compiler.FrontendModel {
         public bool DerivesFromOrIsSameAs(ITypeReference typeReference) {
             // Checks only the type itself and its direct base types, not bases further up the
             // hierarchy.
-            return Equals(typeReference.ResolvedType, this) || BaseTypes.Any(b => Equals(b, typeReference.ResolvedType));
+            return Equals(typeReference.ResolvedType, this) || BaseTypes.Any(b => Equals(b?.ResolvedType, typeReference.ResolvedType));
         }
 
         #endregion

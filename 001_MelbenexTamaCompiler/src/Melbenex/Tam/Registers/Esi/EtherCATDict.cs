@@ -8,7 +8,7 @@ namespace Melbenex.Tam.Registers.Esi {
 
     /// <summary>
     /// The ESI register dictionary of one register layout, read from an <c>EsiDict.&lt;rlid&gt;.xml</c>
-    /// file or an embedded <c>EsiDict_*</c> resource entry. The XML is an ETG.2000
+    /// file or an embedded <c>EsiDict_&lt;rlid&gt;</c> resource entry. The XML is an ETG.2000
     /// <c>Dictionary</c> element, either as the root or anywhere below it (so a whole
     /// <c>EtherCATInfo</c> file with <c>Descriptions/Devices/Device/Profile/Dictionary</c> works too;
     /// the first <c>Dictionary</c> in document order is used).
