@@ -12,7 +12,7 @@ namespace Melbenex.Tama.Compiler.FrontendModel {
         /// <summary>
         /// The element type goes through Create again, so nested arrays unwrap one rank at a time.
         /// </summary>
-        public ITypeReference ElementType => Create(((TypeWithElementType)_arrayTypeReference).ElementType);
+        public ITypeReference ElementType => Create(_arrayTypeReference.ElementType);
         /// <summary>
         /// Only rank 1 is a vector; an int[,] has two dimensions and is not.
         /// </summary>

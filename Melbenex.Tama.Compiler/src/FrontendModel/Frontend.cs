@@ -67,7 +67,7 @@ namespace Melbenex.Tama.Compiler.FrontendModel {
 
   interface IAssembly : IAssemblyReference, IDefinition {
     /// <summary>The name of this Assembly.</summary>
-    /// <remarks>This name may be qualified as given in the assemlby's source, ie
+    /// <remarks>This name may be qualified as given in the assembly's source, i.e.
     /// it may differ from the actual local name of this assembly</remarks>
     string Name { get; }
 
@@ -204,7 +204,7 @@ namespace Melbenex.Tama.Compiler.FrontendModel {
   interface IMetadataAcceptor {
     /// <summary>
     /// Calls <paramref name="visitor"/> with the most derived type of this model element.
-    /// This can be used by visitors to avoid their own deep knowledge of the class hierachy.
+    /// This can be used by visitors to avoid their own deep knowledge of the class hierarchy.
     /// </summary>
     /// <param name="visitor">The visitor that shall inspect this node.</param>
     void Accept(IMetadataVisitor visitor);
@@ -303,7 +303,7 @@ namespace Melbenex.Tama.Compiler.FrontendModel {
   /// Pairs a declared method with the method that implements it.
   /// </summary>
   interface IMethodImplementation : IMetadataAcceptor {
-    /// <summary>Method Declration.</summary>
+    /// <summary>Method declaration.</summary>
     IMethodReference ImplementedMethod { get; }
 
     /// <summary>Method implementation.</summary>
@@ -342,7 +342,7 @@ namespace Melbenex.Tama.Compiler.FrontendModel {
   /// </summary>
   interface IOperation : IMetadataAcceptor {
     /// <summary>An object representing the source code location
-    /// from which this operation instance's originated.</summary>
+    /// from which this operation instance originated.</summary>
     /// <remarks>A compiler might not be able to generate this object. 
     /// In this case, it will be null</remarks>
     IILLocation Location { get; }

@@ -78,9 +78,9 @@ namespace Melbenex.Tama.Compiler.FrontendModel
         public string Name => _fieldReference.Name;
         public IEnumerable<ICustomAttribute> Attributes => _fieldReference.GetCustomAttributes();
         /// <summary>
-        /// The cast selects the reference overload of Visit; derived definitions override this.
+        /// Visits this as a field reference; derived definitions override this.
         /// </summary>
-        public virtual void Accept(IMetadataVisitor visitor) => visitor.Visit((IFieldReference)this);
+        public virtual void Accept(IMetadataVisitor visitor) => visitor.Visit(this);
         public override bool Equals(object obj)
         {
             if (!(obj is FieldReferenceILSpy other))

@@ -12,22 +12,22 @@ namespace Melbenex.Tama.Compiler.FrontendModel {
         /// <summary>
         /// Creates a LocationILSpy from a SequencePoint.
         /// </summary>
-        /// <param name="location">The SequencePoint to create a LocationILSpy for.</param>
-        public LocationILSpy(SequencePoint location) {
-            Location = location;
+        /// <param name="sequencePoint">The SequencePoint to create a LocationILSpy for.</param>
+        public LocationILSpy(SequencePoint sequencePoint) {
+            SequencePoint = sequencePoint;
         }
 
         /// <summary>
-        /// Gets the location in the metadata represented by this.
+        /// Gets the sequence point represented by this.
         /// </summary>
-        protected SequencePoint Location { get; }
+        protected SequencePoint SequencePoint { get; }
 
         #region ILocation Members
 
         /// <summary>
         /// The name of the file or assembly containing the source code from which the Location object was parsed.
         /// </summary>
-        public string FileName => Location.DocumentUrl;
+        public string FileName => SequencePoint.DocumentUrl;
 
         #endregion
         #region Object Members
@@ -36,8 +36,8 @@ namespace Melbenex.Tama.Compiler.FrontendModel {
         public override bool Equals(object other) {
             var otherLocation = other as LocationILSpy;
             if (otherLocation == null) return false;
-            var left = Location;
-            var right = otherLocation.Location;
+            var left = SequencePoint;
+            var right = otherLocation.SequencePoint;
             // Lines and columns are not compared; two points with the same document and offsets
             // are treated as the same location.
             return left.DocumentUrl == right.DocumentUrl
@@ -53,9 +53,9 @@ namespace Melbenex.Tama.Compiler.FrontendModel {
                 var result = 1369928374;
                 // The default string comparer returns zero for a null document URL, so
                 // documentless points can still be hashed.
-                result += EqualityComparer<string>.Default.GetHashCode(Location.DocumentUrl);
-                result += Location.Offset.GetHashCode();
-                result += Location.EndOffset.GetHashCode();
+                result += EqualityComparer<string>.Default.GetHashCode(SequencePoint.DocumentUrl);
+                result += SequencePoint.Offset.GetHashCode();
+                result += SequencePoint.EndOffset.GetHashCode();
                 return result;
             }
         }

@@ -48,45 +48,42 @@ namespace Melbenex.Tama.Compiler.FrontendModel {
             get {
                 PEFile peFile = null;
 
-                var loadInMemory = false;
+                var ownsPeFile = false;
 
                 try {
-                    var sourceLocationProvider = ((MetadataModule)Method.ParentModule);
+                    var module = (MetadataModule)Method.ParentModule;
 
                     // The loaded module's image can be used directly only when the whole image is
                     // in memory; otherwise the file is reopened from disk so the body's RVA can be
                     // resolved.
-                    if (((PEFile)sourceLocationProvider.MetadataFile).Reader.IsEntireImageAvailable) {
-                        peFile = (PEFile)sourceLocationProvider.MetadataFile;
+                    if (((PEFile)module.MetadataFile).Reader.IsEntireImageAvailable) {
+                        peFile = (PEFile)module.MetadataFile;
                     }
                     else {
                         // This reopened file is owned here and is disposed in the finally block;
                         // the module's own file is never disposed.
-                        peFile = new PEFile(sourceLocationProvider.MetadataFile.FileName, PEStreamOptions.Default);
-                        loadInMemory = true;
+                        peFile = new PEFile(module.MetadataFile.FileName, PEStreamOptions.Default);
+                        ownsPeFile = true;
                     }
 
                     // The metadata token of a method definition is a method definition handle, so
                     // this cast assumes the wrapped method comes from this module.
                     var handle = (MethodDefinitionHandle)Method.MetadataToken;
-                    var method = peFile.Metadata.GetMethodDefinition(handle);
+                    var body = peFile.Reader.GetMethodBody(peFile.Metadata.GetMethodDefinition(handle).RelativeVirtualAddress);
 
-                    var body = peFile.Reader.GetMethodBody(method.RelativeVirtualAddress);
-
-                    var operationReader = new OperationReader(sourceLocationProvider);
+                    var operationReader = new OperationReader(module);
                     // Debug symbols are enabled so the read IL keeps variable names and sequence
                     // points where a debug info provider exists.
-                    var ilFunction = new ILReader(sourceLocationProvider) {
+                    var ilFunction = new ILReader(module) {
                         UseDebugSymbols = true,
-                        DebugInfo       = sourceLocationProvider.GetDebugInfo()
+                        DebugInfo       = module.GetDebugInfo()
                     }.ReadIL(handle, body);
 
-                    var foo = operationReader.ReadInstructions(Method, body, ilFunction);
-                    return new MethodBodyILSpy(this, ilFunction, foo);
+                    return new MethodBodyILSpy(this, ilFunction, operationReader.ReadInstructions(Method, body, ilFunction));
 
                 }
                 finally {
-                    if (loadInMemory) {
+                    if (ownsPeFile) {
                         peFile?.Dispose();
                     }
                 }

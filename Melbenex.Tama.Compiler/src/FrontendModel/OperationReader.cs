@@ -72,13 +72,11 @@ namespace Melbenex.Tama.Compiler.FrontendModel {
         }
 
         private ITypeReference ReadAndDecodeTypeReference() {
-            var memberRef = ReadAndDecodeMetadataToken();
-            return TypeReferenceILSpy.Create(_module.ResolveType(memberRef, _genericContext));
+            return TypeReferenceILSpy.Create(_module.ResolveType(ReadAndDecodeMetadataToken(), _genericContext));
         }
 
         private IMethodReference ReadAndDecodeMethodReference() {
-            var memberRef = ReadAndDecodeMetadataToken();
-            return new MethodReferenceILSpy(_module.ResolveMethod(memberRef, _genericContext));
+            return new MethodReferenceILSpy(_module.ResolveMethod(ReadAndDecodeMetadataToken(), _genericContext));
         }
 
         private IFieldReference ReadAndDecodeField() {
@@ -97,13 +95,13 @@ namespace Melbenex.Tama.Compiler.FrontendModel {
         /// ldtoken may name a type, a field or a method; each yields a different wrapper.
         /// </summary>
         private object ReadLdToken() {
-            var memberRef = ReadAndDecodeMetadataToken();
-            if (memberRef.Kind.IsTypeKind()) {
-                return TypeReferenceILSpy.Create(_module.ResolveType(memberRef, _genericContext));
+            var token = ReadAndDecodeMetadataToken();
+            if (token.Kind.IsTypeKind()) {
+                return TypeReferenceILSpy.Create(_module.ResolveType(token, _genericContext));
             }
 
-            if (memberRef.Kind.IsMemberKind()) {
-                var member = _module.ResolveEntity(memberRef, _genericContext);
+            if (token.Kind.IsMemberKind()) {
+                var member = _module.ResolveEntity(token, _genericContext);
                 switch (member) {
                 case IField field:
                     return new FieldReferenceILSpy(field);

@@ -22,11 +22,11 @@ namespace Melbenex.Tama.Compiler.FrontendModel {
         #region IMetadataVisitor members
 
         /// <summary>
-        /// The cast selects the visitor's general type reference overload rather than a more
-        /// specific one.
+        /// The visitor has no overload for parameterized types, so this is visited as a general
+        /// type reference.
         /// </summary>
-        public override void Accept(IMetadataVisitor visitor) => visitor.Visit((ITypeReference)this);
-        public override void AcceptAsReference(IMetadataVisitor visitor) => visitor.Visit((ITypeReference)this);
+        public override void Accept(IMetadataVisitor visitor) => visitor.Visit(this);
+        public override void AcceptAsReference(IMetadataVisitor visitor) => visitor.Visit(this);
         #endregion
     }
 

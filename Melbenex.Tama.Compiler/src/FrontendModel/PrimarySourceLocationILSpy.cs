@@ -8,11 +8,11 @@ namespace Melbenex.Tama.Compiler.FrontendModel {
     internal class PrimarySourceLocationILSpy : SourceLocationILSpy, IPrimarySourceLocation {
         public PrimarySourceLocationILSpy(SequencePoint sequencePoint) : base(sequencePoint) { }
 
-        public int StartLine => Location.StartLine;
-        public int EndLine => Location.EndLine;
+        public int StartLine => SequencePoint.StartLine;
+        public int EndLine => SequencePoint.EndLine;
 
-        public int StartColumn => Location.StartColumn;
+        public int StartColumn => SequencePoint.StartColumn;
 
-        public int EndColumn => Location.EndColumn;
+        public int EndColumn => SequencePoint.EndColumn;
     }
 }

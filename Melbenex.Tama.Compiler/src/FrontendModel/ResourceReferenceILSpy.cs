@@ -12,7 +12,7 @@ namespace Melbenex.Tama.Compiler.FrontendModel {
         public ResourceReferenceILSpy(Resource resource) {
             _resource = resource;
         }
-        #region IResourceReference Members
+        #region IMetadataAcceptor Members
         public void Accept(IMetadataVisitor visitor) => visitor.Visit(this);
 
         #endregion

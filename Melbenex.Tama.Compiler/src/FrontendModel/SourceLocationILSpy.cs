@@ -7,15 +7,15 @@ namespace Melbenex.Tama.Compiler.FrontendModel {
     /// character positions.
     /// </summary>
     internal class SourceLocationILSpy : LocationILSpy, ISourceLocation {
-        public SourceLocationILSpy(SequencePoint sourceLocation) : base(sourceLocation) { }
+        public SourceLocationILSpy(SequencePoint sequencePoint) : base(sequencePoint) { }
 
         #region ISourceLocation members
 
-        public string SourceDocument => Location.DocumentUrl;
+        public string SourceDocument => SequencePoint.DocumentUrl;
 
-        public int StartIndex => Location.Offset;
+        public int StartIndex => SequencePoint.Offset;
 
-        public int EndIndex => Location.EndOffset;
+        public int EndIndex => SequencePoint.EndOffset;
 
         #endregion
     }

@@ -12,27 +12,26 @@ namespace Melbenex.Tama.Compiler.FrontendModel {
     /// first use.
     /// </summary>
     internal class SourceLocationProviderILSpy : ISourceLocationProvider {
-        private readonly Lazy<IDebugInfoProvider> _sourceLocationProvider;
+        private readonly Lazy<IDebugInfoProvider> _debugInfo;
 
         public SourceLocationProviderILSpy(MetadataModule module) {
-            _sourceLocationProvider = new Lazy<IDebugInfoProvider>(() => module.GetDebugInfo());
+            _debugInfo = new Lazy<IDebugInfoProvider>(() => module.GetDebugInfo());
         }
 
         #region ISourceLocationProvider Members
 
         public IPrimarySourceLocation GetPrimarySourceLocationFor(ILocation location) {
             if (location is IILLocation il) {
-                if (il.MethodDefinition is MethodDefinitionILSpy definition && _sourceLocationProvider.Value != null) {
+                if (il.MethodDefinition is MethodDefinitionILSpy definition && _debugInfo.Value != null) {
                     // Sequence points are assumed ordered by offset so the loop can stop at the
                     // first one past the location.
-                    var info = _sourceLocationProvider.Value.GetSequencePoints((MethodDefinitionHandle)definition.Method.MetadataToken);
+                    var sequencePoints = _debugInfo.Value.GetSequencePoints((MethodDefinitionHandle)definition.Method.MetadataToken);
 
-                    var iloffset   = il.Offset;
                     SequencePoint lastBefore = null;
                     // Hidden points are skipped; the result is the last visible point at or before
                     // the offset, for example offset 7 with points at 0, 5 and 9 maps to 5.
-                    foreach (var sequencePoint in info.Where(s => !s.IsHidden)) {
-                        if (sequencePoint.Offset > iloffset) { break; }
+                    foreach (var sequencePoint in sequencePoints.Where(s => !s.IsHidden)) {
+                        if (sequencePoint.Offset > il.Offset) { break; }
                         lastBefore = sequencePoint;
                     }
                     if (lastBefore != null)

@@ -36,7 +36,7 @@ namespace Melbenex.Tama.Compiler.FrontendModel {
 
 
         #endregion
-        #region ISpyTypeDefinitionITypeDefinition members
+        #region ITypeDefinition members
 
         public IEnumerable<IFieldDefinition> Fields {
             get {
@@ -55,7 +55,7 @@ namespace Melbenex.Tama.Compiler.FrontendModel {
         }
 
         #endregion
-        #region ISpyTypeDefinitionITypeDefinition members
+        #region ITypeDefinition members
 
         /// <summary>
         /// Returns the definition of the first direct base that is a class, a constructed generic
@@ -65,7 +65,7 @@ namespace Melbenex.Tama.Compiler.FrontendModel {
             Create(_typeDefinition.DirectBaseTypes.Select(t => t.GetDefinition()).FirstOrDefault(t => t?.Kind == TypeKind.Class));
 
         #endregion
-        #region ISpyTypeDefinitionITypeDefinition members
+        #region ITypeDefinition members
 
         public bool DerivesFromOrIsSameAs(ITypeReference typeReference) {
             // Checks only the type itself and its direct base types, not bases further up the
@@ -74,7 +74,7 @@ namespace Melbenex.Tama.Compiler.FrontendModel {
         }
 
         #endregion
-        #region ISpyTypeDefinitionITypeDefinition members
+        #region ITypeDefinition members
         public static ITypeDefinition Create(ICSharpCode.Decompiler.TypeSystem.ITypeDefinition type) {
             // Null input yields null; otherwise the cache ensures a single wrapper per type.
             return type != null ? (ITypeDefinition)type.Compilation.CacheManager.GetOrAddShared(type, o => new TypeDefinitionILSpy((ICSharpCode.Decompiler.TypeSystem.ITypeDefinition)o)) : null;

@@ -13,8 +13,8 @@ namespace Melbenex.Tama.Compiler.FrontendModel {
 		public string Name => _typeReference.Name;
 		public string QualifiedName => _typeReference.FullName;
 		/// <summary>
-		/// A type whose reference-ness is unknown (null) counts as a value type here, so
-		/// IsValueType and IsReferenceType can both be false only never; one of them always holds.
+		/// A type whose reference-ness is unknown (null) is neither a value type nor a reference
+		/// type here, so IsValueType and IsReferenceType are then both false.
 		/// </summary>
 		public bool IsValueType => _typeReference.IsReferenceType==false;
 		public bool IsReferenceType => _typeReference.IsReferenceType == true;
@@ -88,7 +88,7 @@ namespace Melbenex.Tama.Compiler.FrontendModel {
 		/// Equality and hashing follow the wrapped IType, so two wrappers over the same type are
 		/// interchangeable as dictionary keys.
 		/// </summary>
-		public override bool Equals(object obj) => obj is TypeReferenceILSpy otherTypeReferenceILSpy && Equals(_typeReference, otherTypeReferenceILSpy._typeReference);
+		public override bool Equals(object obj) => obj is TypeReferenceILSpy other && Equals(_typeReference, other._typeReference);
         public override int GetHashCode() => _typeReference.GetHashCode();
         /// <summary>
         /// Picks the wrapper by the concrete IType shape; definitions must be tested before the
@@ -96,8 +96,8 @@ namespace Melbenex.Tama.Compiler.FrontendModel {
         /// </summary>
         public static ITypeReference Create(IType typeReference) {
             switch (typeReference) {
-            case ICSharpCode.Decompiler.TypeSystem.ITypeDefinition itypeDefinition:
-                return TypeDefinitionILSpy.Create(itypeDefinition);
+            case ICSharpCode.Decompiler.TypeSystem.ITypeDefinition typeDefinition:
+                return TypeDefinitionILSpy.Create(typeDefinition);
             case ICSharpCode.Decompiler.TypeSystem.ArrayType arrayType:
                 return new ArrayTypeReferenceILSpy(arrayType);
             case ICSharpCode.Decompiler.TypeSystem.PointerType pointerType:
