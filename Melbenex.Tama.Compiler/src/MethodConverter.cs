@@ -42,16 +42,16 @@ namespace Melbenex.Tama.Compiler {
 		/// </summary>
 		Stack<object> _currentStack;
 
-		public MethodConverter(MsilToTamaConverter programConverter, IMethodReference methodReference, bool isTamaTask) {
+		public MethodConverter(MsilToTamaConverter programConverter, IMethodReference methodReference, bool isEntryPoint) {
 			TraverseIntoMethodBodies = true;
 			ProgramConverter = programConverter;
 			_method = methodReference.ResolvedMethod;
 			// The method is registered as in progress before its body is visited. A recursive call
-			// back into it is then found by IsVisited instead of building another converter.
-			ProgramConverter.VisitMethod(_method);
+			// back into it is then found by FindConverter instead of building another converter.
+			ProgramConverter.EnterMethod(_method);
 			_generator = ProgramConverter.Generator;
 			_types = programConverter.Host.PlatformType;
-			_isEntryPoint = isTamaTask;
+			_isEntryPoint = isEntryPoint;
 			_stackSimulator = new StackSimulator(this);
 			// Visiting the method fills parameter and local offsets, emits the body and sets
 			// MethodLocation. All of this must happen before MaximalStackSize is finished and
@@ -66,10 +66,10 @@ namespace Melbenex.Tama.Compiler {
 		}
 
 		/// <summary>
-		/// Gets the transitive base types of a given type, starting from least derived.
+		/// Gets the transitive base types of a given type, starting from the direct base class.
 		/// </summary>
 		/// <param name="type">Type to get the base types from.</param>
-		/// <returns>Base types of the given type from least to most derived.</returns>
+		/// <returns>Base types of the given type from most to least derived.</returns>
 		static IEnumerable<ITypeDefinition> GetBaseTypesTransitive(ITypeDefinition type) {
 			var baseType = type;
 			for (;;) {
@@ -193,7 +193,7 @@ namespace Melbenex.Tama.Compiler {
 		/// Returns the appropriate <see cref="TamaOperationCode"/> for a CIL method.
 		/// </summary>
 		/// <remarks>
-		/// The known easy methods map to the build in operation codes of tama VM.
+		/// The known easy methods map to the built-in operation codes of the Tama VM.
 		/// </remarks>
 		TamaOperationCode GetBuiltInOperation(IMethodReference method) {
 			// RawCode stands for "no built-in". ProcessCall takes it as a signal to emit a real
@@ -240,7 +240,7 @@ namespace Melbenex.Tama.Compiler {
 
 		void EmitLocal(IOperation operation, bool store) {
 			var local = (ILocalDefinition)operation.Value;
-			var name = ProgramConverter.Host.SourceLocationProvider.GetSourceNameFor(local, out var isSourceName);
+			var name = ProgramConverter.Host.SourceLocationProvider.GetSourceNameFor(local, out _);
 			var action = store ? "store" : "load";
 			// A local held in a register needs no frame slot. It is emitted as raw code naming the
 			// register instead.
@@ -291,15 +291,14 @@ namespace Melbenex.Tama.Compiler {
 		}
 
 		void EmitBranch(IOperation operation, TamaOperationCode tamaOperationCode, TamaOperationCode tamaOperationDoubleCode, string comment) {
-			var tamaCode = ChooseCodeFromOperandType(operation, tamaOperationCode, tamaOperationDoubleCode);
-			EmitBranch(operation, tamaCode, comment);
+			EmitBranch(operation, ChooseCodeFromOperandType(operation, tamaOperationCode, tamaOperationDoubleCode), comment);
 		}
 
 		void ProcessComparison(IOperation operation, TamaOperationCode intOpcode, TamaOperationCode floatOpcode, TamaOperationCode doubleOpcode, string comment, bool isBranch) {
 			// Only one operand is popped to decide the opcode. The second operand of the
 			// comparison stays on the simulated stack.
-			var clrOperandStackType = PopEvalStack(operation.Location);
-			switch (ClrHelper.ClrOperandStackTypeFor(clrOperandStackType)) {
+			var operandType = PopEvalStack(operation.Location);
+			switch (ClrHelper.ClrOperandStackTypeFor(operandType)) {
 				case ClrOperandStackType.Int32:
 				case ClrOperandStackType.NativeInt:
 				case ClrOperandStackType.Reference:
@@ -314,7 +313,7 @@ namespace Melbenex.Tama.Compiler {
 				case ClrOperandStackType.Float:
 					// The Float category covers both widths, so the concrete type decides between
 					// the float and double variants.
-					var code = Equals(clrOperandStackType, _types.SystemFloat32) ? floatOpcode : doubleOpcode;
+					var code = Equals(operandType, _types.SystemFloat32) ? floatOpcode : doubleOpcode;
 					if (isBranch) {
 						EmitBranch(operation, code, comment);
 					}
@@ -331,8 +330,8 @@ namespace Melbenex.Tama.Compiler {
 			}
 		}
 
-		void ProcessOperation(IILLocation location, string comment, Array clrOperandStackType, TamaOperationCode integerOpcode, TamaOperationCode floatOpcode, TamaOperationCode doubleOpcode) {
-			var stackType = Evaluate(location, clrOperandStackType, out var resultType);
+		void ProcessOperation(IILLocation location, string comment, Array table, TamaOperationCode integerOpcode, TamaOperationCode floatOpcode, TamaOperationCode doubleOpcode) {
+			var stackType = Evaluate(location, table, out var resultType);
 			switch (stackType) {
 				case ClrOperandStackType.Int32:
 				case ClrOperandStackType.NativeInt:
@@ -371,8 +370,8 @@ namespace Melbenex.Tama.Compiler {
 			}
 		}
 
-		void ProcessOperation(IILLocation location, string comment, Array clrOperandStackType, TamaOperationCode integerOpcode) {
-			ProcessOperation(location, comment, clrOperandStackType, integerOpcode, TamaOperationCode.None, TamaOperationCode.None);
+		void ProcessOperation(IILLocation location, string comment, Array table, TamaOperationCode integerOpcode) {
+			ProcessOperation(location, comment, table, integerOpcode, TamaOperationCode.None, TamaOperationCode.None);
 		}
 
 		/// <summary>
@@ -419,7 +418,7 @@ namespace Melbenex.Tama.Compiler {
 		/// converted is returned unchanged.
 		/// </summary>
 		MethodConverter GetCalleeInfo(IILLocation callerLocation, IMethodReference callee) {
-			var info = ProgramConverter.IsVisited(callee, out var reentrant);
+			var info = ProgramConverter.FindConverter(callee, out var reentrant);
 			if (reentrant) {
 				ReportError(callerLocation, ErrorCode.ReEntrantCodeNotSupported);
 			} else if (info == null) {
@@ -523,7 +522,7 @@ namespace Melbenex.Tama.Compiler {
 		}
 
 		/// <summary>
-		/// Reports an error using the the program converter.
+		/// Reports an error using the program converter.
 		/// </summary>
 		/// <seealso cref="MsilToTamaConverter.ReportTamaError(IILLocation,ErrorCode,object[])"/>
 		internal void ReportError(IILLocation location, ErrorCode errorCode, params object[] args) {
@@ -531,7 +530,7 @@ namespace Melbenex.Tama.Compiler {
 		}
 
 		/// <summary>
-		/// Lowlevel information replacing an operation's exception should be report with this method.
+		/// Low-level information replacing an operation's exception should be reported with this method.
 		/// </summary>
 		/// <remarks>
 		/// CIL allows circular dependencies between code structures. Since the tama (vmid 0005)
@@ -629,7 +628,7 @@ namespace Melbenex.Tama.Compiler {
 				ProgramConverter.ReportTamaError(_method.Location, ErrorCode.NoAbstractMethods);
 				// Don't return prematurely because the body is expected.
 			}
-			var tamaTask = ProgramConverter.GetTamacTask(method);
+			var tamaTask = ProgramConverter.GetTamaTask(method);
 			_generator.PushMethod(method, tamaTask);
 			// An instance method reserves slot 0 for this before its parameters are visited. This
 			// shifts every parameter offset up by one.
@@ -695,9 +694,8 @@ namespace Melbenex.Tama.Compiler {
 				case ILOpCode.Ldarga_s:
 				case ILOpCode.Ldarga: {
 					if (operation.Value is IParameterDefinition parameter) {
-						var parameterType = parameter.Type.Name;
 						GetOffsetAndSizeOf(parameter, out var offset, out _);
-						_generator.Emit(TamaOperationCode.LocalReference, location, Invariant($"load home of {parameter.Index}th argument {parameter.Name} : {parameterType}"), offset);
+						_generator.Emit(TamaOperationCode.LocalReference, location, Invariant($"load home of {parameter.Index}th argument {parameter.Name} : {parameter.Type.Name}"), offset);
 					} else {
 						ReportError(location, ErrorCode.InternalError, $"Parameter definition not present.");
 					}
@@ -706,10 +704,9 @@ namespace Melbenex.Tama.Compiler {
 				case ILOpCode.Ldloca_s:
 				case ILOpCode.Ldloca: {
 					var local = (ILocalDefinition)operation.Value;
-					var name = ProgramConverter.Host.SourceLocationProvider.GetSourceNameFor(local, out var isSourceName);
-					var localType = local.Type.Name;
-					GetOffsetAndSizeOf(local, out var offset, out var size);
-					_generator.Emit(TamaOperationCode.LocalReference, location, Invariant($"load home of local variable {name} : {localType}"), offset);
+					var name = ProgramConverter.Host.SourceLocationProvider.GetSourceNameFor(local, out _);
+					GetOffsetAndSizeOf(local, out var offset, out _);
+					_generator.Emit(TamaOperationCode.LocalReference, location, Invariant($"load home of local variable {name} : {local.Type.Name}"), offset);
 					break;
 				}
 				case ILOpCode.Ldc_i4_m1:
@@ -841,7 +838,7 @@ namespace Melbenex.Tama.Compiler {
 					break;
 				case ILOpCode.Bge:
 				case ILOpCode.Bge_s:
-					// Signed, unsigned and float variants are chosen by ProcessComparison from the
+					// Integer, float and double variants are chosen by ProcessComparison from the
 					// popped operand type.
 					ProcessComparison(operation, TamaOperationCode.JumpGreaterEqual, TamaOperationCode.JumpGreaterEqualFloat, TamaOperationCode.JumpGreaterEqualDouble, "branch if greater", true);
 					break;
@@ -971,12 +968,12 @@ namespace Melbenex.Tama.Compiler {
 					break;
 				case ILOpCode.Not:
 					ProcessOperation(location, "bitwise inversion", ClrHelper.UnaryResult, TamaOperationCode.IntNot);
+					break;
 					// conv.i and conv.u map like 32-bit conversions because native ints are one
 					// word on the VM.
-					break;
 				case ILOpCode.Conv_i4:
 				case ILOpCode.Conv_i:
-					ProcessConversion(location, _types.SystemInt32, TamaOperationCode.RawCode, TamaOperationCode.RawCode, TamaOperationCode.IntFromFLoat, TamaOperationCode.IntFromDouble);
+					ProcessConversion(location, _types.SystemInt32, TamaOperationCode.RawCode, TamaOperationCode.RawCode, TamaOperationCode.IntFromFloat, TamaOperationCode.IntFromDouble);
 					break;
 				case ILOpCode.Conv_r4:
 					ProcessConversion(location, _types.SystemFloat32, TamaOperationCode.FloatFromInt, TamaOperationCode.FloatFromUInt, TamaOperationCode.RawCode, TamaOperationCode.FloatFromDouble);
@@ -986,7 +983,7 @@ namespace Melbenex.Tama.Compiler {
 					break;
 				case ILOpCode.Conv_u4:
 				case ILOpCode.Conv_u:
-					ProcessConversion(location, _types.SystemInt32, TamaOperationCode.RawCode, TamaOperationCode.RawCode, TamaOperationCode.UIntFromFLoat, TamaOperationCode.UIntFromDouble);
+					ProcessConversion(location, _types.SystemInt32, TamaOperationCode.RawCode, TamaOperationCode.RawCode, TamaOperationCode.UIntFromFloat, TamaOperationCode.UIntFromDouble);
 					break;
 				case ILOpCode.Conv_r_un:
 					_generator.Emit(TamaOperationCode.RawCode, location, "conv.r.un");
@@ -995,7 +992,7 @@ namespace Melbenex.Tama.Compiler {
 					var field = operation.Value as IFieldDefinition;
 					if (field != null) {
 						var containingType = PopEvalStack(location);
-						uint? sizeOfObjectOnHeap;
+						uint? sizeOfObjectOnStack;
 						// A value-type receiver such as a struct on the stack is read by offset
 						// within the stack object. Heap references and IntPtr use the heap form,
 						// which needs no object size.
@@ -1007,25 +1004,25 @@ namespace Melbenex.Tama.Compiler {
 							if (!Equals(containingType, field.ContainingTypeDefinition)) {
 								ReportSecondaryError(location, ErrorCode.IllegalMsil);
 							}
-							sizeOfObjectOnHeap = GetSizeOfTypeOnStack(field.ContainingTypeDefinition);
+							sizeOfObjectOnStack = GetSizeOfTypeOnStack(field.ContainingTypeDefinition);
 						}
 						else {
-							sizeOfObjectOnHeap = null;
+							sizeOfObjectOnStack = null;
 						}
 						var fieldOffset = ProgramConverter.GetFieldOffsetWithinType(field);
 						var displayName = Invariant($"load field {field.Name} : {field.Type.Name}");
 						var fieldSize = GetSizeOfTypeOnStack(field.Type);
 						if (fieldSize == 1) {
-							if (sizeOfObjectOnHeap.HasValue) {
-								_generator.Emit(TamaOperationCode.DereferenceFieldAtom, location, displayName, sizeOfObjectOnHeap.Value, fieldOffset);
+							if (sizeOfObjectOnStack.HasValue) {
+								_generator.Emit(TamaOperationCode.DereferenceFieldAtom, location, displayName, sizeOfObjectOnStack.Value, fieldOffset);
 							}
 							else {
 								_generator.Emit(TamaOperationCode.DereferenceStackFieldAtom, location, displayName, fieldOffset);
 							}
 						}
 						else {
-							if (sizeOfObjectOnHeap.HasValue) {
-								_generator.Emit(TamaOperationCode.MultiDereferenceField, location, displayName, sizeOfObjectOnHeap.Value, fieldSize, fieldOffset);
+							if (sizeOfObjectOnStack.HasValue) {
+								_generator.Emit(TamaOperationCode.MultiDereferenceField, location, displayName, sizeOfObjectOnStack.Value, fieldSize, fieldOffset);
 							}
 							else {
 								_generator.Emit(TamaOperationCode.MultiDereferenceStackField, location, displayName, fieldSize, fieldOffset);
@@ -1113,13 +1110,13 @@ namespace Melbenex.Tama.Compiler {
 							) {
 							ReportError(location, ErrorCode.BaseInstanceField, resultType.QualifiedName);
 						}
-						string comment;
+						string memoryArea;
 						TamaOperationCode code;
 						if (resultType.IsValueType) {
-							comment = "stack";
+							memoryArea = "stack";
 							code = TamaOperationCode.BlockPushSpace;
 						} else {
-							comment = "heap";
+							memoryArea = "heap";
 							code = TamaOperationCode.New;
 						}
 
@@ -1127,7 +1124,7 @@ namespace Melbenex.Tama.Compiler {
 						// excluding this. For example, a frame of 6 words with 3 locals leaves 6 -
 						// 3 - 1 = 2 argument words.
 						_generator.Emit(code, location,
-							"allocate space on the " + comment
+							"allocate space on the " + memoryArea
 							+ " for a new instance of struct " + resultType.Name,
 							GetSizeOfType(resultType), ctorInfo.LocalsSize - ctorInfo.LocalsOnlySize - 1);
 					}
@@ -1136,9 +1133,9 @@ namespace Melbenex.Tama.Compiler {
 					break;
 				}
 				case ILOpCode.Newarr: {
-					var resultType = (IArrayTypeReference)operation.Value;
-					var elementSize = GetSizeOfTypeOnStack(resultType.ElementType);
-					var comment = Invariant($"allocate {resultType.Name}");
+					var arrayType = (IArrayTypeReference)operation.Value;
+					var elementSize = GetSizeOfTypeOnStack(arrayType.ElementType);
+					var comment = Invariant($"allocate {arrayType.Name}");
 					if (elementSize == 1) {
 						_generator.Emit(TamaOperationCode.NewVector, location, comment);
 					} else {

@@ -32,7 +32,7 @@ namespace Melbenex.Tama.Compiler {
         public TamaInstructionGenerator Generator { get; }
 
         private ITypeReference? _programType;
-        private int _taskCount;
+        private int _programCount;
 
         #region Register Layout Allocate
 
@@ -50,7 +50,7 @@ namespace Melbenex.Tama.Compiler {
 
         #region Register Layout Loader
 
-        /// <summary>Tries to load an <c>EsiDict</c> from an xml file containing the binary serialisation.</summary>
+        /// <summary>Tries to load an <c>EsiDict</c> from an ESI dictionary XML file.</summary>
         /// <param name="location">The source code location of the invoking operation.</param>
         /// <param name="rlid">The register layout identifier.</param>
         /// <param name="assembly">The assembly to retrieve the file location from.</param>
@@ -99,13 +99,13 @@ namespace Melbenex.Tama.Compiler {
             return null;
         }
 
-        private void LoadEsi(IILLocation location, IMethodDefinition methodToCall, uint rlid) {
-            var assembly = methodToCall.DefiningAssembly;
+        private void LoadEsi(IILLocation location, IMethodDefinition registerGetter, uint rlid) {
+            var assembly = registerGetter.DefiningAssembly;
             // A file beside the assembly takes precedence over its embedded resource; if both fail
             // nothing is cached, so a later request for the same identifier tries again.
-            var map = LoadEsiFromFile(location, rlid, assembly) ?? LoadEsiFromAssembly(assembly, rlid);
-            if (map is not null)
-                _esiMaps.Add(rlid, map);
+            var dictionary = LoadEsiFromFile(location, rlid, assembly) ?? LoadEsiFromAssembly(assembly, rlid);
+            if (dictionary is not null)
+                _esiDictionaries.Add(rlid, dictionary);
         }
         #endregion
 
@@ -139,7 +139,7 @@ namespace Melbenex.Tama.Compiler {
             _secondaryErrors.Add(new TamaCompilerErrorMessage(Host.SourceLocationProvider, location, errorCode, args));
         }
 
-        internal Task? GetTamacTask(IMethodReference method) {
+        internal Task? GetTamaTask(IMethodReference method) {
             Task? task = null;
             foreach (var attribute in method.Attributes) {
                 if (Equals(attribute.Type, _types.TamaTaskAttribute)) {
@@ -168,15 +168,14 @@ namespace Melbenex.Tama.Compiler {
             if (offsets.TryGetValue(field, out var offset) == false) {
                 offset = this._nextFieldOffset[type];
                 offsets[field] = offset;
-                var size = MethodConverter.GetSizeOfTypeOnStack(field.Type.ResolvedType);
-                this._nextFieldOffset[type] = offset + size;
+                this._nextFieldOffset[type] = offset + MethodConverter.GetSizeOfTypeOnStack(field.Type.ResolvedType);
             }
             return offset;
         }
 
         #endregion
 
-        internal void VisitMethod(IMethodReference method) {
+        internal void EnterMethod(IMethodReference method) {
             // A null entry marks a method under conversion; a request for it before LeaveMethod is
             // reported as reentrant.
             _visitedMethods[method] = null;
@@ -186,13 +185,13 @@ namespace Melbenex.Tama.Compiler {
             _visitedMethods[method] = converter;
         }
 
-        internal MethodConverter? IsVisited(IMethodReference method, out bool reentrant) {
-            var found = _visitedMethods.TryGetValue(method.ResolvedMethod, out var yetToBeVisited);
+        internal MethodConverter? FindConverter(IMethodReference method, out bool reentrant) {
+            var found = _visitedMethods.TryGetValue(method.ResolvedMethod, out var converter);
             // Task methods always count as reentrant, so they are never inlined or called as
             // ordinary methods.
-            reentrant = found && yetToBeVisited == null
+            reentrant = found && converter == null
                                          || method.Attributes.Any(attr => Equals(attr.Type, _types.TamaTaskAttribute));
-            return yetToBeVisited;
+            return converter;
         }
 
         internal bool TryGetStaticFieldOffset(IILLocation callerLocation, IFieldDefinition? field, IMethodReference caller, out uint offset) {
@@ -227,7 +226,7 @@ namespace Melbenex.Tama.Compiler {
             var rlid = (uint)registerLayoutAttribute.Arguments.First();
 
             // If the register layout identifier has already been loaded it is not loaded again.
-            if (!_esiMaps.ContainsKey(rlid))
+            if (!_esiDictionaries.ContainsKey(rlid))
                 LoadEsi(location, registerGetter, rlid);
 
             var alignmentArgument = registerLayoutAttribute.NamedArguments.FirstOrDefault(na => na.Name == "Alignment");
@@ -236,9 +235,9 @@ namespace Melbenex.Tama.Compiler {
             return rlid;
         }
 
-        internal EtherCATDict? GetEsiMap(uint rlid) {
-            _esiMaps.TryGetValue(rlid, out var esiMap);
-            return esiMap;
+        internal EtherCATDict? GetEsiDictionary(uint rlid) {
+            _esiDictionaries.TryGetValue(rlid, out var esiDictionary);
+            return esiDictionary;
         }
 
         public override void Visit(IAssembly assembly) {
@@ -247,7 +246,7 @@ namespace Melbenex.Tama.Compiler {
             // instead of the missing-task error.
             if (_types.TamaAttribute == null) {
                 ReportTamaError(assembly.AssemblyLocation, ErrorCode.TamaNotReferenced);
-            } else if (this._taskCount == 0) {
+            } else if (this._programCount == 0) {
                 ReportTamaError(assembly.AssemblyLocation, ErrorCode.NoTamaTasks);
             }
         }
@@ -264,7 +263,7 @@ namespace Melbenex.Tama.Compiler {
 
         public override void Visit(IMethodDefinition method) {
             if (Equals(method.ContainingType, _programType)) {
-                if (GetTamacTask(method) != null || method.IsStaticConstructor) {
+                if (GetTamaTask(method) != null || method.IsStaticConstructor) {
                     if (!method.IsStatic)
                         ReportTamaError(method.Location, ErrorCode.TaskNotStatic);
                     if (method.ParameterCount > 0)
@@ -281,7 +280,7 @@ namespace Melbenex.Tama.Compiler {
         protected override void VisitChildren(ITypeDefinition typeDefinition) {
             if (typeDefinition.Attributes.Any(attr => attr.Type?.ResolvedType != null && Equals(attr.Type, _types.TamaAttribute))) {
                 _programType = typeDefinition;
-                _taskCount++;
+                _programCount++;
                 // Marking the program type visited stops VisitSatelliteType from walking it again
                 // through its own static fields.
                 _visitedTypes.Add(typeDefinition, null);
@@ -338,6 +337,6 @@ namespace Melbenex.Tama.Compiler {
         private bool _primaryErrorsEncountered;
         private readonly List<TamaCompilerErrorMessage> _secondaryErrors = new List<TamaCompilerErrorMessage>();
 
-        private readonly IDictionary<uint, EtherCATDict> _esiMaps = new Dictionary<uint, EtherCATDict>();
+        private readonly IDictionary<uint, EtherCATDict> _esiDictionaries = new Dictionary<uint, EtherCATDict>();
     }
 }

@@ -17,8 +17,8 @@ namespace Melbenex.Tama.Compiler {
 	/// </summary>
 	/// <remarks>
 	/// It does a direct commutation between the supported operation codes except register related calls.
-	/// Since register access are cast on non-native Melbenex languages and are defined in extern methods
-	/// of the class <see cref="TamaRegister"/>, it must insert the opcodes instead the cast one.
+	/// Since register accesses are cast on non-native Melbenex languages and are defined in extern methods
+	/// of the class <see cref="TamaRegister"/>, it must insert the opcodes instead of the cast one.
 	/// To avoid converting the whole body of all the extern methods, every cast operation inside the
 	/// class <see cref="TamaRegister"/> has a corresponding compiler pseudo-command.
 	/// </remarks>
@@ -33,12 +33,12 @@ namespace Melbenex.Tama.Compiler {
 		public uint MaxStackSize { get; private set; }
 
 		/// <summary>
-		/// Returns true if both types occupy the same evaluation stack
+		/// Returns true if both types occupy the same evaluation stack slot
 		/// </summary>
 		/// <remarks>
 		/// bool and int types occupy 32 bits when evaluated on the stack. This means 
-		/// they are interchangeable for now and return true. This may change in the
-		/// hardware a releases.
+		/// they are interchangeable for now and return true. This may change in later
+		/// hardware releases.
 		/// </remarks>
 		/// <param name="type1">Type 1</param>
 		/// <param name="type2">Type 2</param>
@@ -194,13 +194,13 @@ namespace Melbenex.Tama.Compiler {
 		/// Associates a register slot with a local variable.
 		/// </summary>
 		/// <param name="slot">The slot to save.</param>
-		/// <param name="value">The addressed local variable.</param>
+		/// <param name="local">The addressed local variable.</param>
 		/// <param name="location">Location of reporting.</param>
-		private void SaveRegisterSlotToLocal(RegisterSlot slot, ILocalDefinition value, IILLocation location) {
+		private void SaveRegisterSlotToLocal(RegisterSlot slot, ILocalDefinition local, IILLocation location) {
 			// The first slot stored into a local wins. A later store with a different offset is
 			// reported but does not replace the binding.
-			if (!_registerStore.TryGetValue(value, out RegisterSlot existing)) {
-				_registerStore[value] = slot;
+			if (!_registerStore.TryGetValue(local, out RegisterSlot existing)) {
+				_registerStore[local] = slot;
 				return;
 			}
 
@@ -217,9 +217,9 @@ namespace Melbenex.Tama.Compiler {
 		private void Evaluate(IILLocation location, Array table, bool pushResult) {
 			var operandTypes = new ITypeReference[table.Rank];
 			var indices = new int[table.Rank];
-			for (var parameter = 0; parameter < operandTypes.Length; parameter++) {
-				operandTypes[parameter] = PopEvalStack(location);
-				indices[parameter] = (int)ClrHelper.ClrOperandStackTypeFor(operandTypes[parameter]);
+			for (var operandIndex = 0; operandIndex < operandTypes.Length; operandIndex++) {
+				operandTypes[operandIndex] = PopEvalStack(location);
+				indices[operandIndex] = (int)ClrHelper.ClrOperandStackTypeFor(operandTypes[operandIndex]);
 			}
 			var resultOperandStackType = (ClrOperandStackType)table.GetValue(indices);
 			ITypeReference resultType;
@@ -294,7 +294,7 @@ namespace Melbenex.Tama.Compiler {
 			var length = GetNamedArgumentConstantValue<int>(attribute, "Length");
 			// Remove(0, 4) strips the four-character accessor prefix such as "get_" or "set_". For
 			// example, get_Speed becomes ".Speed", which is then appended to the dereference path.
-			var access = "." + methodToCall.Name.Remove(0, 4); // staticCall.Name is get_F and has to terminate in .F
+			var access = "." + methodToCall.Name.Remove(0, 4); // methodToCall.Name is get_F and has to terminate in .F
 			var axisSpecific = GetNamedArgumentConstantValue<bool>(attribute, "IsAxisSpecific");
 			string axisContainerDereference;
 			ITypeReference type;
@@ -311,15 +311,15 @@ namespace Melbenex.Tama.Compiler {
 				_mostRecentlyCalledRlid = _owner.ProgramConverter.RegisterRlid(location, methodToCall);
 			} else {
 				// Static call has no register instance to pass an offset of, while method invocation does.
-				var tos = PopRegisterEvalStack(location);
-				offset += tos.Offset;
-				shadowOffset += tos.ShadowOffset;
-				var dereferencePrefix = tos.Dereference;
+				var receiver = PopRegisterEvalStack(location);
+				offset += receiver.Offset;
+				shadowOffset += receiver.ShadowOffset;
+				var dereferencePrefix = receiver.Dereference;
 				// A positive AxisIndex means the receiver is already axis-specific, so that axis
 				// and its container path are inherited.
-				if (tos.AxisIndex > 0) {
-					axisContainerDereference = tos.FirstAxisDereference + access;
-					axisIndex = tos.AxisIndex;
+				if (receiver.AxisIndex > 0) {
+					axisContainerDereference = receiver.FirstAxisDereference + access;
+					axisIndex = receiver.AxisIndex;
 					type = null;
 				} else {
 					// A composite register like Measurement is addressed by the axis instance, no offset therein.
@@ -329,7 +329,7 @@ namespace Melbenex.Tama.Compiler {
 						var axisNameStart = dereferencePrefix.LastIndexOf('.') + 1;
 						var axisName = dereferencePrefix.Substring(axisNameStart);
 						var axisContainerPrefix = dereferencePrefix.Substring(0, axisNameStart);
-						var axisTable = (from property in tos.AxisHost.ResolvedType.Properties
+						var axisTable = (from property in receiver.AxisHost.ResolvedType.Properties
 										 where object.Equals(property.Type, methodToCall.ContainingType)
 										 select property).ToArray();
 						// The container dereference always goes through the first axis property.
@@ -371,38 +371,37 @@ namespace Melbenex.Tama.Compiler {
 		/// True if you want the index of the length, otherwise index of placement.
 		/// </param>
 		private uint GetEsiObjectIndex(IILLocation location, RegisterSlot slot, uint registerSize, uint fallback, bool getLength = false) {
-			if (_owner.ProgramConverter.GetEsiMap(_mostRecentlyCalledRlid) is EtherCATDict esiDictionary) {
+			if (_owner.ProgramConverter.GetEsiDictionary(_mostRecentlyCalledRlid) is EtherCATDict esiDictionary) {
 				var esiObjects = esiDictionary.Dictionary.Objects;
 				var axisIndex = slot.AxisIndex;
-				var rawAddress0 = slot.AxisIndex == 0 ? slot.Dereference : slot.FirstAxisDereference;
+				var dereference = slot.AxisIndex == 0 ? slot.Dereference : slot.FirstAxisDereference;
 
 				// This drops everything up to and including the first dot, so the root name is not
 				// part of the ESI path. For example, "Drive.Axis1.Speed" becomes "Axis1.Speed" and
 				// then "Axis1/Speed".
-				var rawAddress1 = rawAddress0.Substring(rawAddress0.IndexOf('.') + 1);
-				var address = rawAddress1.Replace('.', '/');
+				var address = dereference.Substring(dereference.IndexOf('.') + 1).Replace('.', '/');
 				// A numbered member followed by a separator becomes an indexed ESI name. For
 				// example, "Table_3/Value" becomes "Table[3]/Value".
 				address = Regex.Replace(address, @"_(?<i>\d+)/", "[${i}]/"); // Correct for esi objects array naming
 
-				var rawAddress = address;
+				var addressWithoutPostfix = address;
 
-				var rawArraySegmentIndex = 0;
+				var subIndex = 0;
 				// A positive Length marks an array register. The postfix selects segment 0, and
 				// its index becomes the subindex.
 				if (slot.Length > 0) {
 					// Array! Determine segment to use.
-					address += ObjectType.GetArraySegmentPostfix(slot.Length, 0, out rawArraySegmentIndex);
+					address += ObjectType.GetArraySegmentPostfix(slot.Length, 0, out subIndex);
 					if (getLength)
-						rawArraySegmentIndex--; // -1 is not contained in esi objects, but is in compiled objects.
+						subIndex--; // -1 is not contained in esi objects, but is in compiled objects.
 				} else {
 					// Not an array! Determine whether to use whole word or bit.
-					rawArraySegmentIndex = registerSize > 1 ? 1 : 0;
+					subIndex = registerSize > 1 ? 1 : 0;
 				}
 
 				// Besides an exact path match, an object that has a table ancestry may also match
 				// on the path without the array postfix.
-				ObjectType esiObject = esiObjects.FirstOrDefault(o => o.FullName == address || ((o.GetAncestry(TamAncestryUsage.table).Length > 0) && (o.FullName == rawAddress)));
+				ObjectType esiObject = esiObjects.FirstOrDefault(o => o.FullName == address || ((o.GetAncestry(TamAncestryUsage.table).Length > 0) && (o.FullName == addressWithoutPostfix)));
 
 				uint index;
 				if (esiObject != null) {
@@ -410,18 +409,18 @@ namespace Melbenex.Tama.Compiler {
 					// left 8 bits so the low byte holds the subindex. For example, object 0x6040
 					// on axis 1 with subindex 1 gives ((0x6040 + 0x800) << 8) + 1 = 0x684001.
 					index = esiObject.ParsedIndex + (uint)(2048 * axisIndex);
-					index = (index << 8) + (uint)rawArraySegmentIndex;
+					index = (index << 8) + (uint)subIndex;
 				} else {
 					// We have a deeper nesting of members.
-					int backSlash = -1;
+					int slashIndex = -1;
 					index = 0;
 					string nameAccumulator = string.Empty;
 					var remainingAddress = address;
 					// LastIndexOf returns -1 when there is no separator and 0 when the separator
 					// leads, and both end the loop. If nothing is found, index stays 0.
-					while ((backSlash = remainingAddress.LastIndexOf('/')) > 0) {
-						var parentAddress = remainingAddress.Substring(0, backSlash);
-						var memberName = remainingAddress.Substring(backSlash + 1);
+					while ((slashIndex = remainingAddress.LastIndexOf('/')) > 0) {
+						var parentAddress = remainingAddress.Substring(0, slashIndex);
+						var memberName = remainingAddress.Substring(slashIndex + 1);
 						// Word and array members are named with a "[0]" suffix in the data type's
 						// subitems.
 						if (registerSize > 1 || slot.Length > 0) {
@@ -438,9 +437,9 @@ namespace Melbenex.Tama.Compiler {
 							} else {
 								// Single throws if the data type or the subitem is missing or is
 								// not unique. This is unlike the FirstOrDefault lookups above.
-								rawArraySegmentIndex = (int)esiDictionary.Dictionary.DataTypes.Single(t => t.Name == esiObject.Type).Items.Cast<SubItemType>().Single(subItem => subItem.Name == memberName + nameAccumulator).ParsedIndex;
+								subIndex = (int)esiDictionary.Dictionary.DataTypes.Single(t => t.Name == esiObject.Type).Items.Cast<SubItemType>().Single(subItem => subItem.Name == memberName + nameAccumulator).ParsedIndex;
 								index = (esiObject.ParsedIndex + (uint)(2048 * axisIndex));
-								index = (index << 8) + (uint)rawArraySegmentIndex;
+								index = (index << 8) + (uint)subIndex;
 								break;
 							}
 						} else {
@@ -483,8 +482,8 @@ namespace Melbenex.Tama.Compiler {
 					// On register bits TOS equals <StartIndex>.<Width - 1>.
 					// There are some bit manipulation methods in the helper class to manipulate this value.
 					PopEvalStack(location);
-					var operation = methodToCall.Name;
-					if (operation == "op_Implicit") {
+					var methodName = methodToCall.Name;
+					if (methodName == "op_Implicit") {
 						// A cast.
 						_substitutions.Add(location, new TamaOperation(location, TamaOperationCode.Nop, "access complete bit field"));
 					} else {
@@ -505,7 +504,7 @@ namespace Melbenex.Tama.Compiler {
 						if (helperMethod == null) {
 							_owner.ReportError(location, ErrorCode.InternalError, FormattableString.Invariant($"Helper method {helperClass.Name}.{bitGetMethodName} not found."));
 						}
-						var variableName = operation.Substring(4);
+						var variableName = methodName.Substring(4);
 						_substitutions.Add(location, new TamaCallSubstitute(location, helperMethod, FormattableString.Invariant($"get field {variableName}")));
 					}
 				} else {
@@ -514,9 +513,8 @@ namespace Melbenex.Tama.Compiler {
 					// Bit-field types count as size 1 and select the bit-wide opcode. All other
 					// types use their byte size, and any size above 1 selects the word-wide
 					// opcode.
-					var registerSize = IsBitField(type.ResolvedType) ? (uint)1 : MethodConverter.GetSizeOfType(type);
-					var fallback = slot.Offset;
-					var index = GetEsiObjectIndex(call.Location, slot, registerSize, fallback);
+					var registerSize = IsBitField(type.ResolvedType) ? 1U : MethodConverter.GetSizeOfType(type);
+					var index = GetEsiObjectIndex(call.Location, slot, registerSize, fallback: slot.Offset);
 					_substitutions.Add(location, new TamaOperation(location, registerSize > 1 ? TamaOperationCode.PushFromLinkedListWordWide : TamaOperationCode.PushFromLinkedListBitWide, "get " + slot.Dereference + " : " + type.Name, index));
 				}
 				PushEvalStack(type);
@@ -531,8 +529,7 @@ namespace Melbenex.Tama.Compiler {
 				var slot = ProcessRegisterCall(false, attribute, location, methodToCall);
 				// Stores fall back to the shadow offset, while loads fall back to the plain
 				// offset.
-				var fallback = slot.ShadowOffset;
-				var i = GetEsiObjectIndex(call.Location, slot, size, fallback);
+				var esiIndex = GetEsiObjectIndex(call.Location, slot, size, fallback: slot.ShadowOffset);
 				_substitutions.Add(
 					location,
 					new TamaOperation(
@@ -541,7 +538,7 @@ namespace Melbenex.Tama.Compiler {
 							TamaOperationCode.StoreIntoLinkedListBitWide :
 							TamaOperationCode.StoreIntoLinkedListWordWide,
 						"set " + slot.Dereference + " : " + type.Name,
-						i));
+						esiIndex));
 			} else if (object.Equals(attribute.Type, _types.TamaRegisterLoadElementAttribute)) {
 				var elementType = methodToCall.Type;
 				var elementSize = MethodConverter.GetSizeOfType(elementType);
@@ -549,9 +546,8 @@ namespace Melbenex.Tama.Compiler {
 				// substitute carries only the array length and the base index.
 				PopEvalStack(location); // index
 				var slot = PopRegisterEvalStack(location);
-				var fallback = slot.Offset;
-				var i = GetEsiObjectIndex(call.Location, slot, elementSize, fallback);
-				_substitutions.Add(location, new TamaOperation(location, elementSize <= 1 ? TamaOperationCode.PushFromArrayBitWide : TamaOperationCode.PushFromArrayWordWide, "get " + slot.Dereference + "[TOS] : " + elementType.Name, (uint)slot.Length, i));
+				var esiIndex = GetEsiObjectIndex(call.Location, slot, elementSize, fallback: slot.Offset);
+				_substitutions.Add(location, new TamaOperation(location, elementSize <= 1 ? TamaOperationCode.PushFromArrayBitWide : TamaOperationCode.PushFromArrayWordWide, "get " + slot.Dereference + "[TOS] : " + elementType.Name, (uint)slot.Length, esiIndex));
 				PushEvalStack(elementType);
 			} else if (object.Equals(attribute.Type, _types.TamaRegisterStoreElementAttribute)) {
 				// ValueAccessor._.Bits.Bit37[x] = y;
@@ -561,8 +557,7 @@ namespace Melbenex.Tama.Compiler {
 				PopEvalStack(location); // X index
 				// The stack order is register, index, value, so the pops run in reverse.
 				var slot = PopRegisterEvalStack(location);
-				var fallback = slot.ShadowOffset;
-				var i = GetEsiObjectIndex(call.Location, slot, size, fallback);
+				var esiIndex = GetEsiObjectIndex(call.Location, slot, size, fallback: slot.ShadowOffset);
 				_substitutions.Add(
 					location,
 					new TamaOperation(
@@ -570,15 +565,14 @@ namespace Melbenex.Tama.Compiler {
 						size <= 1 ? TamaOperationCode.StoreIntoArrayBitWide : TamaOperationCode.StoreIntoArrayWordWide,
 						"set " + slot.Dereference + "[TOS] : " + type.Name,
 						(uint)slot.Length,
-						i));
+						esiIndex));
 			} else {
 				if (methodToCall.Name == "get_Length") {
-					// This is a guard against pouring .Length on registers.
+					// This is a guard against calling .Length on register arrays.
 					var type = methodToCall.Type;
 					var slot = PopRegisterEvalStack(location);
 					var size = MethodConverter.GetSizeOfType(type);
-					var fallback = 0U;
-					var esiIndex = GetEsiObjectIndex(call.Location, slot, size, fallback, true);
+					var esiIndex = GetEsiObjectIndex(call.Location, slot, size, fallback: 0U, getLength: true);
 					var stackComment = "load length of " + slot.Dereference + " : int";
 					// An ESI index of 0 means no length entry was found. The length is then
 					// emitted as an immediate taken from the attribute's Length.
@@ -598,7 +592,7 @@ namespace Melbenex.Tama.Compiler {
 		private void EvaluateCall(IOperation call) {
 			var methodToCall = ((IMethodReference)call.Value).ResolvedMethod;
 			var processed = false;
-			foreach (ICustomAttribute attribute in methodToCall.Attributes) {
+			foreach (var attribute in methodToCall.Attributes) {
 				// Only the first accessor attribute is applied, and the rest are ignored.
 				if (attribute.Type.ResolvedType.DerivesFromOrIsSameAs(_types.TamaRegisterAccessorAttribute)) {
 					SubstituteRegisterCall(call, attribute);
@@ -644,9 +638,9 @@ namespace Melbenex.Tama.Compiler {
 		private void TraverseOperations() {
 			while (_operationsToVisit.Count > 0) {
 				// Get next operation from stack.
-				var register = _operationsToVisit.Pop();
-				var operation = register.Key;
-				var input = register.Value;
+				var pending = _operationsToVisit.Pop();
+				var operation = pending.Key;
+				var input = pending.Value;
 				var location = operation.Location;
 				// Each location is simulated only once. The stack that reaches it first is
 				// recorded, and later arrivals from other branches are neither simulated nor
@@ -668,19 +662,10 @@ namespace Melbenex.Tama.Compiler {
 		private void Traverse(ICollection<IOperation> operations) {
 			_operations.Reset(operations);
 			_stacks.Clear();
-			// CIL-CS-2: under 0xFF CIL-operations
-			// CIL-CS-3: calls are inlined
-			// CIL-CS-4: local variables are evaluated during code conversion since they subsume the arguments
-			// CIL-CS-5: RTI's are ignored
-			// CIL-SC-5: RTI's are ignored
 			var firstOperation = operations.FirstOrDefault();
 			if (firstOperation != null) {
 				// Every method starts its simulation with an empty evaluation stack.
-				var initialStack = new Stack<object>(0);
-				_operationsToVisit.Push(
-					new KeyValuePair<IOperation, Stack<object>>(
-						firstOperation,
-						initialStack));
+				_operationsToVisit.Push(new KeyValuePair<IOperation, Stack<object>>(firstOperation, new Stack<object>(0)));
 				TraverseOperations();
 			}
 		}
@@ -729,8 +714,7 @@ namespace Melbenex.Tama.Compiler {
 		/// <param name="operation">The operation to visit.</param>
 		public override void Visit(IOperation operation) {
 			var location = operation.Location;
-			ILOpCode operationCode = operation.OperationCode;
-			switch (operationCode) {
+			switch (operation.OperationCode) {
 				case ILOpCode.Ldarg_s:
 				case ILOpCode.Ldarg:
 				case ILOpCode.Ldarg_0:
@@ -747,8 +731,7 @@ namespace Melbenex.Tama.Compiler {
 						// A parameter definition is absent only for the implicit "this" argument.
 						// For a value type, "this" is a managed pointer, so it is modelled as a
 						// native integer.
-						var type = _currentMethod.ContainingType.IsValueType ? _types.SystemIntPtr : _currentMethod.ContainingType;
-						PushEvalStack(type);
+						PushEvalStack(_currentMethod.ContainingType.IsValueType ? _types.SystemIntPtr : _currentMethod.ContainingType);
 					}
 					break;
 				case ILOpCode.Ldloc_s:
@@ -785,8 +768,7 @@ namespace Melbenex.Tama.Compiler {
 					// Only a stored register slot binds the local. A plain value is popped and
 					// discarded.
 					if (PopEvalStackRaw(location) is RegisterSlot storedSlot) {
-						var local = (ILocalDefinition)operation.Value;
-						SaveRegisterSlotToLocal(storedSlot, local, location);
+						SaveRegisterSlotToLocal(storedSlot, (ILocalDefinition)operation.Value, location);
 					}
 					break;
 				case ILOpCode.Ldarga_s:
@@ -836,7 +818,7 @@ namespace Melbenex.Tama.Compiler {
 					break;
 
 				case ILOpCode.Ret:
-					// In extended basic structurized control flow only
+					// In extended basic structured control flow only
 					// simple exit is possible.
 					if (_currentMethod.Type.Equals(_types.SystemVoid)) {
 						// Return void, no value should remain on evaluation stack.
@@ -902,7 +884,7 @@ namespace Melbenex.Tama.Compiler {
 					EvaluateComparison(operation, true);
 					RegisterOperationToVisit(_operations[(int)operation.Value]);
 					break;
-				// These 4 compairision have no "!s" counterpart and don't trigger branching.
+				// These 4 comparisons have no "_s" counterpart and don't trigger branching.
 				case ILOpCode.Cgt:
 				case ILOpCode.Cgt_un:
 				case ILOpCode.Clt:
@@ -915,8 +897,8 @@ namespace Melbenex.Tama.Compiler {
 					if (!TypesAreStackEquivalent(PopEvalStack(location), _types.SystemUInt32)) {
 						_owner.ReportSecondaryError(location, ErrorCode.IllegalMsil);
 					}
-					foreach (var otherLocation in (int[])operation.Value) {
-						RegisterOperationToVisit(_operations[otherLocation]);
+					foreach (var targetOffset in (int[])operation.Value) {
+						RegisterOperationToVisit(_operations[targetOffset]);
 					}
 					break;
 				case ILOpCode.Ldind_i1:
@@ -990,8 +972,7 @@ namespace Melbenex.Tama.Compiler {
 					switch (_operations.Successor(operation).OperationCode) {
 						case ILOpCode.Conv_r4:
 						case ILOpCode.Conv_r8:
-							var size = PopEvalStack(location).GetSizeOfType();
-							switch (size) {
+							switch (PopEvalStack(location).GetSizeOfType()) {
 								case 1:
 									PushEvalStack(_types.SystemUInt8);
 									break;
@@ -1034,10 +1015,10 @@ namespace Melbenex.Tama.Compiler {
 					PushEvalStack(_types.SystemIntPtr);
 					break;
 				case ILOpCode.Stfld:
-					if (operation.Value is IFieldDefinition f) {
+					if (operation.Value is IFieldDefinition storedField) {
 						// The value is on top and is checked against the field type, and the
 						// object reference beneath it is popped afterwards.
-						if (!TypesAreStackEquivalent(PopEvalStack(location), f.Type))
+						if (!TypesAreStackEquivalent(PopEvalStack(location), storedField.Type))
 							_owner.ReportSecondaryError(location, ErrorCode.IllegalMsil);
 						PopEvalStack(location);
 					} else {
@@ -1045,8 +1026,8 @@ namespace Melbenex.Tama.Compiler {
 					}
 					break;
 				case ILOpCode.Ldsfld:
-					if (operation.Value is IFieldDefinition sf) {
-						PushEvalStack(sf.Type);
+					if (operation.Value is IFieldDefinition staticField) {
+						PushEvalStack(staticField.Type);
 					} else {
 						_owner.ReportError(location, ErrorCode.InternalError, "Static field value expected.");
 					}
@@ -1055,8 +1036,8 @@ namespace Melbenex.Tama.Compiler {
 					PushEvalStack(_types.SystemIntPtr);
 					break;
 				case ILOpCode.Stsfld:
-					if (operation.Value is IFieldDefinition sfo) {
-						if (!TypesAreStackEquivalent(PopEvalStack(location), sfo.Type))
+					if (operation.Value is IFieldDefinition storedStaticField) {
+						if (!TypesAreStackEquivalent(PopEvalStack(location), storedStaticField.Type))
 							_owner.ReportSecondaryError(location, ErrorCode.IllegalMsil);
 					} else {
 						_owner.ReportError(location, ErrorCode.InternalError, "Static field value expected.");
@@ -1126,15 +1107,15 @@ namespace Melbenex.Tama.Compiler {
 		}
 
 		/// <summary>
-		/// Returns the register slot assinged to a local during a previous process.
+		/// Returns the register slot assigned to a local during a previous process.
 		/// </summary>
 		/// <remarks>
 		/// This will break code if not called post-visit.
 		/// </remarks>
-		internal RegisterSlot GetRegisterSlotFromLocal(ILocalDefinition value) {
+		internal RegisterSlot GetRegisterSlotFromLocal(ILocalDefinition local) {
 			// This returns null when the local has no register bound.
-			_registerStore.TryGetValue(value, out RegisterSlot register);
-			return register;
+			_registerStore.TryGetValue(local, out RegisterSlot slot);
+			return slot;
 		}
 		
 		// Evaluation stack of interest at the time of visit.
@@ -1155,11 +1136,11 @@ namespace Melbenex.Tama.Compiler {
 		// pushed on the stack instead the typical primitive type.
 		private readonly System.Collections.Generic.Dictionary<ILocalDefinition, RegisterSlot> _registerStore = new System.Collections.Generic.Dictionary<ILocalDefinition, RegisterSlot>();
 
-		// If the current stackSim is within a method, this is it.
+		// If the current stack simulator is within a method, this is it.
 		private IMethodDefinition _currentMethod;
 
 		/// <summary>
-		/// An assignmentwise copy of the evaluation stack.
+		/// A working copy of the evaluation stack.
 		/// </summary>
 		private Stack<object> _evalStack;
 

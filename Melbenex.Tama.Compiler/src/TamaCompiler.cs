@@ -94,7 +94,7 @@ namespace Melbenex.Tama.Compiler {
             );
         }
 
-        private void Initialize() {
+        private void ClearOutputs() {
             _producedAssemblies.Clear();
             _producedSources.Clear();
         }
@@ -106,7 +106,7 @@ namespace Melbenex.Tama.Compiler {
         private void Process(Func<IMetadataVisitor> visitorFactory) {
             // Output lists are emptied before the error checks, so a failed run reports no outputs
             // left over from an earlier run.
-            Initialize();
+            ClearOutputs();
 
             // Construction never throws for a missing file, a bad or unsupported image or an
             // unresolved reference; the exception is kept and turned into exactly one build error
@@ -151,7 +151,7 @@ namespace Melbenex.Tama.Compiler {
             Process(() => new MsilToTamaConverter(this));
         }
 
-        public uint Vmid => 5;
+        public uint Vmid => Melbenex.Tama.Vmid5.TamaAttribute.VirtualMachineId;
 
         ISourceLocationProvider ITamaHost.SourceLocationProvider {
             get {

@@ -210,9 +210,9 @@ namespace Melbenex.Tama.Vmid5.Compiler {
 		[OperationCode(Name = "conv_f_u")]
 		FloatFromUInt = 0x0063,
 		[OperationCode(Name = "conv_f_i")]
-		IntFromFLoat = 0x0064,
+		IntFromFloat = 0x0064,
 		[OperationCode(Name = "conv_f_iu")]
-		UIntFromFLoat = 0x0065,
+		UIntFromFloat = 0x0065,
 		[OperationCode(Name = "ldreg_ab")]
 		PushFromArrayBitWide = 0x0066,
 		[OperationCode(Name = "ldreg_aw")]
