@@ -14,16 +14,16 @@ namespace Melbenex.Tama.Compiler {
         ISourceLocationProvider _lastUsedProvider;
 
         readonly Dictionary<IAssembly, ISourceLocationProvider>
-            _assembly2Provider = new Dictionary<IAssembly, ISourceLocationProvider>();
+            _providersByAssembly = new Dictionary<IAssembly, ISourceLocationProvider>();
 
         /// <summary>
         /// The map is copied, so later changes to the caller's dictionary have no effect here;
         /// duplicate keys cannot occur because the source is itself a dictionary.
         /// </summary>
-        public AggregatingSourceLocationProvider(Dictionary<IAssembly, ISourceLocationProvider> unit2ProviderMap)
+        public AggregatingSourceLocationProvider(Dictionary<IAssembly, ISourceLocationProvider> providersByAssembly)
         {
-            foreach (var kvp in unit2ProviderMap)
-                _assembly2Provider.Add(kvp.Key, kvp.Value);
+            foreach (var kvp in providersByAssembly)
+                _providersByAssembly.Add(kvp.Key, kvp.Value);
         }
 
         /// <summary>
@@ -72,9 +72,8 @@ namespace Melbenex.Tama.Compiler {
         }
 
         void Close() {
-            foreach (ISourceLocationProvider provider in _assembly2Provider.Values) {
-                IDisposable disp = provider as IDisposable;
-                disp?.Dispose();
+            foreach (ISourceLocationProvider provider in _providersByAssembly.Values) {
+                (provider as IDisposable)?.Dispose();
             }
         }
 
@@ -84,9 +83,9 @@ namespace Melbenex.Tama.Compiler {
             if (methodDefinition.Equals(_lastUsedMethod))
                 return _lastUsedProvider;
 
-            IAssembly unit = methodDefinition.ResolvedMethod.ContainingTypeDefinition.DefiningAssembly;
+            IAssembly assembly = methodDefinition.ResolvedMethod.ContainingTypeDefinition.DefiningAssembly;
 
-            _assembly2Provider.TryGetValue(unit, out var result);
+            _providersByAssembly.TryGetValue(assembly, out var result);
             if (result != null) {
                 _lastUsedMethod = methodDefinition;
                 _lastUsedProvider = result;
@@ -94,11 +93,11 @@ namespace Melbenex.Tama.Compiler {
             return result;
         }
 
-        ISourceLocationProvider GetProvider(IILLocation mbLocation) {
-            if (mbLocation == null)
+        ISourceLocationProvider GetProvider(IILLocation ilLocation) {
+            if (ilLocation == null)
                 return null;
 
-            return GetProvider(mbLocation.MethodDefinition);
+            return GetProvider(ilLocation.MethodDefinition);
         }
 
         ISourceLocationProvider GetProvider(ILocalDefinition localDefinition) {

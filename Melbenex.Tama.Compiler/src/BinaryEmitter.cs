@@ -8,7 +8,7 @@ namespace Melbenex.Tama.Compiler {
 
   /// <summary>
   /// A visitor of Tama assemblies that emits the whole assembly in binary form,
-  /// i.e. the Tama executable (<c>.tams</c>) understood by the VM
+  /// i.e. the Tama executable (<c>.tama</c>) understood by the VM
   /// on the NT card.
   /// </summary>
   internal sealed class BinaryEmitter : BaseTamaVisitor {
@@ -61,7 +61,7 @@ namespace Melbenex.Tama.Compiler {
       // free by starting at 1.
       var halt = new TamaOperation(
         null,
-        TamaOperationCode.Machine_Register_HaltWithError,
+        TamaOperationCode.HaltWithError,
         "precautious halt"
       ) {
         Offset = Linker.CodeStartOffset

@@ -17,10 +17,9 @@ namespace Melbenex.Tama.Compiler {
             // attribute fails construction first.
             _message = ErrorMessage.Create(errorCode, args);
 
-            // Prefers the resolved source position; when the provider gives null or a result that
-            // is not an ILocation, the original location is kept.
-            var sourceLocation = sourceLocationProvider.GetPrimarySourceLocationFor(location);
-            Location = sourceLocation as ILocation ?? location;
+            // Prefers the resolved source position; when the provider gives null, the original
+            // location is kept.
+            Location = sourceLocationProvider.GetPrimarySourceLocationFor(location) ?? location;
         }
 
         readonly ErrorMessage _message;
@@ -60,21 +59,20 @@ namespace Melbenex.Tama.Compiler {
         public SourceInformation SourceInformation {
             get {
                 string fileName;
-                int startIndex, startColumn, endLine, endColumn;
+                int startLine, startColumn, endLine, endColumn;
                 // Three shapes are handled: a primary location gives lines and columns, another
                 // source location gives only character indexes with zero columns, and anything
                 // else gives just a file name with all positions zero.
                 if (SourceLocation != null) {
                     fileName = SourceLocation.SourceDocument;
                     if (SourceLocation is IPrimarySourceLocation psLocation) {
-                        // Despite the variable name, this holds the start line here, while the
-                        // else branch stores a character index in the same slot.
-                        startIndex = psLocation.StartLine;
+                        startLine = psLocation.StartLine;
                         startColumn = psLocation.StartColumn;
                         endLine = psLocation.EndLine;
                         endColumn = psLocation.EndColumn;
                     } else {
-                        startIndex = SourceLocation.StartIndex;
+                        // Without lines, the character index takes the start line's slot.
+                        startLine = SourceLocation.StartIndex;
                         startColumn = 0;
                         endLine = SourceLocation.EndIndex;
                         endColumn = 0;
@@ -82,9 +80,9 @@ namespace Melbenex.Tama.Compiler {
                 } else {
                     // Location may be null, leaving the file name null as well.
                     fileName = Location?.FileName;
-                    startIndex = startColumn = endLine = endColumn = 0;
+                    startLine = startColumn = endLine = endColumn = 0;
                 }
-                return new SourceInformation(fileName, startIndex, startColumn, endLine, endColumn);
+                return new SourceInformation(fileName, startLine, startColumn, endLine, endColumn);
             }
         }
 

@@ -21,8 +21,8 @@ namespace Melbenex.Tama.Compiler {
         /// converter so both agree on names.
         /// </summary>
         internal static void GetOutput(string assemblyName, string typeName, out string binFileName, out string asmFileName) {
-            binFileName = Path.ChangeExtension(assemblyName, typeName + ".tama");
-            asmFileName = Path.ChangeExtension(assemblyName, typeName + ".asm");
+            binFileName = Path.ChangeExtension(assemblyName, typeName + "." + Melbenex.Tama.TamaProgram.BinaryFileExtension);
+            asmFileName = Path.ChangeExtension(assemblyName, typeName + "." + Melbenex.Tama.TamaProgram.IntermediateFileExtension);
         }
 
         /// <summary>
@@ -30,10 +30,7 @@ namespace Melbenex.Tama.Compiler {
         /// </summary>
         protected override void VisitChildren(ITypeDefinition typeDefinition) {
             if (typeDefinition.Attributes.Any(attr => attr.Type.ResolvedType != null && Equals(attr.Type, _types.TamaAttribute))) {
-                var decoratedAssemblyName = typeDefinition.AssemblyName;
-                var decoratedTypeName = typeDefinition.QualifiedName;
-
-                GetOutput(decoratedAssemblyName, decoratedTypeName, out var binFileName, out var asmFileName);
+                GetOutput(typeDefinition.AssemblyName, typeDefinition.QualifiedName, out var binFileName, out var asmFileName);
 
                 Host.RegisterOutput(binFileName, asmFileName);
             }

@@ -15,8 +15,7 @@ namespace Melbenex.Tama.Compiler {
         float _floatValue;
 
         internal static uint Convert(float floatValue) {
-            var primitiveConverter = new PrimitiveConverter { _floatValue = floatValue };
-            return primitiveConverter._uintValue;
+            return new PrimitiveConverter { _floatValue = floatValue }._uintValue;
         }
 
         internal static ulong Convert(double doubleValue) {

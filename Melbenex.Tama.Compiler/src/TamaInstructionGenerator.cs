@@ -134,13 +134,13 @@ namespace Melbenex.Tama.Compiler {
     /// Changes the current program. The generator now generates code in the
     /// context of the program passed.
     /// </summary>
-    internal void ChangeProgram(string sourceLocation) {
+    internal void ChangeProgram(string source) {
       // Pending jumps and known locations belong to one program only; leaving them would bind
       // jumps across programs.
       _forwardOperations.Clear();
       _operations.Clear();
       _methodStack.Clear();
-      currentProgram = new TamaProgram(sourceLocation, _host.Vmid);
+      currentProgram = new TamaProgram(source, _host.Vmid);
     }
 
     internal void DefineRegisterLayout(

@@ -7,14 +7,14 @@ namespace Melbenex.Tama.Compiler {
   /// <summary>
   /// An atomic TAMA assembler operation in the code that will be
   /// generated. E.g. <c>movep</c> or <c>lea</c>. Multiple operations
-  /// generate one <c>.tama</c> assembler file.
+  /// generate one <c>.asm</c> assembler file.
   /// </summary>
   internal class TamaOperation : ITamaOperationSubstitute {
 
     /// <summary>
     /// Maximum argument count one assembler instruction can have. This
     /// should be the same number all Tama operations use, in order to have
-    /// per-operation-constant instruction lenghts. Only one argument is
+    /// per-operation-constant instruction lengths. Only one argument is
     /// passed unless <see cref="TamaSwitch"/>.
     /// </summary>
     internal const int MaxArgumentCount = 3;
@@ -58,7 +58,7 @@ namespace Melbenex.Tama.Compiler {
 
     /// <summary>
     /// Gets the TAMA operation code to be used in a midcode (a
-    /// <c>.tama</c> assembly file / compiled later on to a <c>.tams</c>
+    /// <c>.asm</c> assembly file / compiled later on to a <c>.tama</c>
     /// file).
     /// </summary>
     /// <value>The operation's code.</value>
@@ -67,10 +67,10 @@ namespace Melbenex.Tama.Compiler {
     /// <summary>
     /// Gets the name of the operation in Tama midcode (for instance "halt"
     /// for the compiler operation <see
-    /// cref="Task.Instruction"/>).
+    /// cref="TamaOperationCode.Halt"/>).
     /// </summary>
     /// <value>The operation name.</value>
-    public string OpCode =>
+    public string Mnemonic =>
       ((OperationCodeAttribute)
       typeof(TamaOperationCode)
       .GetField(OperationCode.ToString())
@@ -94,7 +94,7 @@ namespace Melbenex.Tama.Compiler {
       = new List<ITamaArgument>(MaxArgumentCount);
 
     /// <summary>
-    /// Gets and sets the operations's offset in the program. Must not be
+    /// Gets and sets the operation's offset in the program. Must not be
     /// called during IL to TAMA conversion.
     /// </summary>
     /// <value>The operation's offset in the assembly code.</value>

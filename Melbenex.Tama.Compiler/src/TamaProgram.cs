@@ -23,7 +23,7 @@ namespace Melbenex.Tama.Compiler {
     }
 
     /// <summary>
-    /// Gets methods methods that belong to this program. Tasks and other
+    /// Gets the methods that belong to this program. Tasks and other
     /// static methods.
     /// </summary>
     /// <value>Methods that belong to this program.</value>
@@ -46,7 +46,7 @@ namespace Melbenex.Tama.Compiler {
     /// <summary>
     /// Gets the source assembly's name.
     /// </summary>
-    /// <value>The source assemly's file path.</value>
+    /// <value>The source assembly's file path.</value>
     public string Source { get; }
 
     /// <summary>

@@ -7,7 +7,7 @@ namespace Melbenex.Tama.Compiler {
   /// <summary>
   /// An operation that performs multiple jumps (VMID5.0's
   /// <i>branchtable</i>) in the program flow to one of multiple
-  /// <see cref="TamaCase"/> at given indeces.
+  /// <see cref="TamaCase"/> at given indices.
   /// </summary>
   internal sealed class TamaSwitch : TamaOperation, ITamaArgument {
 

@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using System.IO;
 using Melbenex.Tama.Vmid5;
 using Melbenex.Tama.Vmid5.Compiler;
@@ -9,7 +8,7 @@ namespace Melbenex.Tama.Compiler {
   /// <summary>
   /// A visitor of Tama assemblies that writes the whole assembly into the
   /// <see cref="TextWriter"/> given to its constructor as specified by the
-  /// format of Tama assembler files (<c>.tama</c>).
+  /// format of Tama assembler files (<c>.asm</c>).
   /// </summary>
   internal sealed class TextEmitter : BaseTamaVisitor {
 
@@ -90,7 +89,7 @@ namespace Melbenex.Tama.Compiler {
       }
       var halt = new TamaOperation(
         null,
-        TamaOperationCode.Machine_Register_HaltWithError,
+        TamaOperationCode.HaltWithError,
         "precautious halt"
       ) {
         Offset = Linker.CodeStartOffset
@@ -109,7 +108,7 @@ namespace Melbenex.Tama.Compiler {
       _writer.Write("0x{0,-11:x8}", operation.Offset);
       _writer.Write(
         "{0,-10}",
-        operation.OpCode.ToString(CultureInfo.InvariantCulture).Replace('_', '.')
+        operation.Mnemonic.Replace('_', '.')
       );
       // Counts the arguments written so the columns can be padded to MaxArgumentCount before the
       // comment.

@@ -1,13 +1,10 @@
 namespace Melbenex.Tama.Compiler.Errors {
   /// <summary>
   /// Each member carries its category, the TAMAC prefix and a number, so a reported code reads like
-  /// TAMAC3 for OverflowChecked.
+  /// TAMAC0003 for OverflowChecked. Numbers must stay unique and stable, since they form the
+  /// reported code; add new members with the next free number.
   /// </summary>
   enum ErrorCode {
-    /// <summary>
-    /// Numbers must stay unique and stable, since they form the reported code; add new members with
-    /// the next free number.
-    /// </summary>
     [Error("Tama Compiler", "TAMAC", 1, isWarning: true)]
     NoTamaTasks,
 
@@ -63,7 +60,7 @@ namespace Melbenex.Tama.Compiler.Errors {
     TaskDefinedMultipleTimes,
 
     /// <summary>
-    /// Warnings report the problem without the isWarning flag turning it into an error.
+    /// Reported as a warning, so it does not fail the build.
     /// </summary>
     [Error("Tama Compiler", "TAMAC", 19, isWarning: true)]
     RegisterNotReferenced,

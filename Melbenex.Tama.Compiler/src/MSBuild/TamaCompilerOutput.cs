@@ -21,17 +21,17 @@ namespace Melbenex.Tama.Compiler.MSBuild {
 
     /// <summary>
     /// Gets the paths to the compiled Tama executables (usually
-    /// <c>.tams</c>).
+    /// <c>.tama</c>).
     /// </summary>
-    /// <value>A the list of produced files.</value>
+    /// <value>The list of produced files.</value>
     [Output]
     public ITaskItem[] Assemblies { get; protected set; }
 
     /// <summary>
     /// Gets the path of the Tama source files generated (usually
-    /// <c>.tama</c>).
+    /// <c>.asm</c>).
     /// </summary>
-    /// <value>A the list of produced files.</value>
+    /// <value>The list of produced files.</value>
     [Output]
     public ITaskItem[] AssemblerSources { get; protected set; }
 

@@ -12,7 +12,7 @@ namespace Melbenex.Tama.Vmid5.Compiler {
 		[OperationCode(Name = "nop")]
 		RawCode = NoOperation,
 		[OperationCode(Name = "halt_err")]
-		Machine_Register_HaltWithError = 0x0001,
+		HaltWithError = 0x0001,
 		[OperationCode(Name = "halt")]
 		Halt = 0x0002,
 		[OperationCode(Name = "drop")]
